@@ -499,7 +499,7 @@ namespace DordaRia.Desktop
             // Compares only the first 10 characters of the build stamp, ordinally, so both sides
             // must use the same fixed-width sortable prefix; a stamp shorter than 10 characters
             // would throw here.
-            if (!string.IsNullOrEmpty(min) && string.CompareOrdinal(BuildStamp.Latest.Substring(0, 10), min) < 0)
+            if (!string.IsNullOrEmpty(min) && string.CompareOrdinal(BuildVersion.Value.Substring(0, 10), min) < 0)
             {
                 Set(Phase.Outdated);
                 yield break;

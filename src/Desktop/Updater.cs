@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using DordaRia.Net;
 using UnityEngine;
 using UnityEngine.Networking;
+using Debug = UnityEngine.Debug;
 
 namespace DordaRia.Desktop
 {
