@@ -8,13 +8,11 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-    public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
 
     // Clip lengths come from the importer (the glTF stand-in sets length).
     public sealed class AnimationClip : Object
     {
         public float length { get; set; }
-        public float frameRate { get; set; } = 30f;
         public WrapMode wrapMode { get; set; }
         public bool legacy { get; set; } = true;
     }
@@ -27,7 +25,6 @@ namespace UnityEngine
         public string name { get; set; }
         public float length => clip != null ? clip.length : 0f;
         public float speed { get; set; } = 1f;
-        public float weight { get; set; } = 1f;
         public WrapMode wrapMode { get; set; }
         public bool enabled { get; set; }
 
@@ -36,8 +33,6 @@ namespace UnityEngine
             get => enabled ? (Time.time - startedAt) * speed : 0f;
             set => startedAt = Time.time - value / (speed == 0f ? 1f : speed);
         }
-
-        public float normalizedTime { get => length > 0 ? time / length : 0f; set => time = value * length; }
 
         // A Loop, PingPong or ClampForever clip plays until stopped; a Once clip until its length at its speed.
         internal bool Playing
@@ -53,7 +48,7 @@ namespace UnityEngine
 
         internal AnimationState CopyFor(Animation a) => new AnimationState
         {
-            owner = a, clip = clip, name = name, speed = speed, weight = weight, wrapMode = wrapMode, enabled = enabled,
+            owner = a, clip = clip, name = name, speed = speed, wrapMode = wrapMode, enabled = enabled,
             startedAt = startedAt
         };
     }
@@ -69,12 +64,11 @@ namespace UnityEngine
 
         public void AddClip(AnimationClip clip, string newName)
         {
-            RemoveClip(newName);
+            _states.RemoveAll(s => s.name == newName);
             _states.Add(new AnimationState { owner = this, clip = clip, name = newName, wrapMode = clip.wrapMode });
             if (this.clip == null) this.clip = clip;
         }
 
-        public void RemoveClip(string name) => _states.RemoveAll(s => s.name == name);
         public AnimationClip GetClip(string name) => this[name]?.clip;
         public int GetClipCount() => _states.Count;
         public IEnumerator GetEnumerator() => _states.ToArray().GetEnumerator();
@@ -83,8 +77,7 @@ namespace UnityEngine
         public bool IsPlaying(string name) => this[name]?.Playing == true;
 
         public bool Play() => clip != null && Play(_states.Find(s => s.clip == clip)?.name ?? "");
-        public bool Play(PlayMode mode) => Play();
-        public bool Play(string name, PlayMode mode = PlayMode.StopSameLayer)
+        public bool Play(string name)
         {
             var state = this[name];
             if (state == null) return false;
@@ -95,7 +88,7 @@ namespace UnityEngine
         }
 
         // No blending here: the new clip takes over at once.
-        public void CrossFade(string name, float fadeLength = 0.3f, PlayMode mode = PlayMode.StopSameLayer) => Play(name, mode);
+        public void CrossFade(string name, float fadeLength = 0.3f) => Play(name);
 
         public void Stop()
         {

@@ -17,7 +17,6 @@ namespace UnityEngine
         public static Event current { get; internal set; }
         public EventType type { get; set; } = EventType.Repaint;
         public int button { get; set; }
-        public int clickCount { get; set; }
         public Vector2 mousePosition { get; set; }
         public void Use() => type = EventType.Used;
     }
@@ -40,11 +39,8 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public static GUIContent none => new GUIContent("");
         public string text { get; set; }
         public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
-        public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text; }
         public GUIContent(Texture image) { text = ""; this.image = image; }
         public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
@@ -55,29 +51,21 @@ namespace UnityEngine
         public static GUIStyle none => new GUIStyle();
         public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new();
-        public GUIStyleState hover { get; set; } = new();
-        public GUIStyleState active { get; set; } = new();
         public RectOffset padding { get; set; } = new();
         public RectOffset margin { get; set; } = new();
-        public RectOffset border { get; set; } = new();
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            name = other.name; normal = other.normal.Clone(); hover = other.hover.Clone(); active = other.active.Clone();
-            padding = Copy(other.padding); margin = Copy(other.margin); border = Copy(other.border);
+            name = other.name; normal = other.normal.Clone(); padding = Copy(other.padding); margin = Copy(other.margin);
             fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
-            richText = other.richText; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
-            stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
         }
 
         static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
@@ -115,8 +103,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", padding = new RectOffset(2, 2, 1, 2), margin = new RectOffset(4, 4, 4, 4) };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4), alignment = TextAnchor.MiddleCenter };
         public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle", padding = new RectOffset(15, 0, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield", padding = new RectOffset(3, 3, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle window { get; set; } = new GUIStyle { name = "window", padding = new RectOffset(8, 8, 20, 8) };
     }
 
     public sealed class GUILayoutOption
@@ -130,9 +116,6 @@ namespace UnityEngine
     {
         public static void RotateAroundPivot(float angle, Vector2 pivot) =>
             GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.Euler(0f, 0f, angle))
-                         * Matrix4x4.Translate(-(Vector3)pivot) * GUI.matrix;
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) =>
-            GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1f))
                          * Matrix4x4.Translate(-(Vector3)pivot) * GUI.matrix;
     }
 
@@ -153,20 +136,19 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static bool changed { get; set; }
 
         internal static void QueueClick(string label) => ClickLabel = label;
 
         // A queued click goes to the button the last pass drew: the first enabled one whose text
         // equals the label, else the first that contains it. Until one shows up it stays queued.
-        internal static void BeginPass()
+        internal static bool BeginPass()
         {
             _building = new List<GuiItem>();
             Seen.Clear();
             _targetText = null;
             _targetNth = -1;
             Event.current = new Event();
-            if (ClickLabel == null) return;
+            if (ClickLabel == null) return false;
             GuiItem target = null;
             foreach (var exact in new[] { true, false })
             {
@@ -174,7 +156,7 @@ namespace UnityEngine
                                        && (exact ? i.Text == ClickLabel : i.Text.Contains(ClickLabel)));
                 if (target != null) break;
             }
-            if (target == null) return;
+            if (target == null) return false;
             _targetText = target.Text;
             _targetNth = 0;
             foreach (var i in Log)
@@ -182,7 +164,8 @@ namespace UnityEngine
                 if (i == target) break;
                 if ((i.Kind == "button" || i.Kind == "toggle") && i.Text == target.Text) _targetNth++;
             }
-            Event.current = new Event { type = EventType.MouseUp, button = 0, clickCount = 1 };
+            Event.current = new Event { type = EventType.MouseUp, button = 0 };
+            return true;
         }
 
         // The offered click is spent whether it landed or was swallowed with Event.Use().
@@ -230,23 +213,19 @@ namespace UnityEngine
             if (_targetText == null || !item.Enabled || item.Text != _targetText || nth != _targetNth
                 || e == null || e.type != EventType.MouseUp) return false;
             e.Use();
-            changed = true;
             return true;
         }
 
         public static void Label(Rect r, string text) => Record("label", r, text);
         public static void Label(Rect r, string text, GUIStyle style) => Record("label", r, text);
-        public static void Label(Rect r, GUIContent content, GUIStyle style) => Record("label", r, content?.text, content?.image);
         public static void Box(Rect r, string text) => Record("box", r, text);
         public static void Box(Rect r, string text, GUIStyle style) => Record("box", r, text);
         public static bool Button(Rect r, string text) => Clickable("button", r, text);
         public static bool Button(Rect r, string text, GUIStyle style) => Clickable("button", r, text);
-        public static bool Button(Rect r, GUIContent content, GUIStyle style) => Clickable("button", r, content?.text);
         public static bool Toggle(Rect r, bool value, string text) => Clickable("toggle", r, text) ? !value : value;
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, text);
         public static void DrawTexture(Rect r, Texture image) => Record("texture", r, null, image);
         public static void DrawTexture(Rect r, Texture image, ScaleMode mode) => Record("texture", r, null, image);
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode, bool alphaBlend) => Record("texture", r, null, image);
     }
 
     public static class GUILayout
@@ -322,7 +301,6 @@ namespace UnityEngine
         public static GUILayoutOption Width(float w) => new GUILayoutOption('w', w);
         public static GUILayoutOption Height(float h) => new GUILayoutOption('h', h);
         public static GUILayoutOption ExpandWidth(bool on) => new GUILayoutOption('x', on ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool on) => new GUILayoutOption('y', on ? 1 : 0);
 
         public static void BeginArea(Rect r) => BeginArea(r, GUIStyle.none);
         public static void BeginArea(Rect r, GUIStyle style)

@@ -123,16 +123,21 @@ namespace UnityEngine
                 if (!co.done && Ready(co, false)) Advance(co);
             }
             Each("LateUpdate");
-            GUI.BeginPass();
-            foreach (var mb in Scripts())
+            // A pass that delivers a click is followed by a repaint pass, as in Unity, so the log
+            // shows what the click changed.
+            for (var clicked = true; clicked;)
             {
-                if (mb.started && Runs(mb) && Find(mb.GetType(), "OnGUI") != null)
+                clicked = GUI.BeginPass();
+                foreach (var mb in Scripts())
                 {
-                    GUI.ResetState();
-                    Send(mb, "OnGUI");
+                    if (mb.started && Runs(mb) && Find(mb.GetType(), "OnGUI") != null)
+                    {
+                        GUI.ResetState();
+                        Send(mb, "OnGUI");
+                    }
                 }
+                GUI.EndPass();
             }
-            GUI.EndPass();
             foreach (var co in Coroutines.ToArray())
             {
                 if (!co.done && Ready(co, true)) Advance(co);

@@ -7,10 +7,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum Space { World, Self }
 
     public class Object
     {
@@ -25,7 +23,6 @@ namespace UnityEngine
             set { if (this is Component c && !ReferenceEquals(c.go, null)) c.go._name = value; else _name = value ?? ""; }
         }
 
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
 
         static bool Dead(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -46,7 +43,6 @@ namespace UnityEngine
         {
             if (!ReferenceEquals(o, null)) EngineHost.DestroyNow(o);
         }
-        public static void DontDestroyOnLoad(Object o) { }
 
         // A copy made by Instantiate; GameObjects and components override what needs deep copying.
         internal virtual Object Copy()
@@ -63,8 +59,6 @@ namespace UnityEngine
             (T)Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, parent, false, (position, rotation));
 
         static Object Clone(Object original, Transform parent, bool stays, (Vector3, Quaternion)? pose)
         {
@@ -95,8 +89,6 @@ namespace UnityEngine
             foreach (var o in EngineHost.SceneObjectsOf(typeof(T), inactive == FindObjectsInactive.Include)) return (T)o;
             return null;
         }
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindAnyObjectByType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object =>
             FindObjectsByType<T>(FindObjectsInactive.Exclude, sort);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object
@@ -105,7 +97,6 @@ namespace UnityEngine
             foreach (var o in EngineHost.SceneObjectsOf(typeof(T), inactive == FindObjectsInactive.Include)) list.Add((T)o);
             return list.ToArray();
         }
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
     }
 
     public sealed class GameObject : Object
@@ -130,7 +121,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy
         {
@@ -173,7 +163,6 @@ namespace UnityEngine
             foreach (var c in components) if (type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -197,28 +186,12 @@ namespace UnityEngine
             foreach (var c in t.go.components) if (c is T x) list.Add(x);
             foreach (var child in t._children) Collect(child, inactive, list);
         }
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (var t = transform; t != null; t = t._parent)
-            {
-                if (!includeInactive && !t.go.activeInHierarchy) continue;
-                var c = t.go.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
 
         public static GameObject Find(string name)
         {
             foreach (GameObject g in EngineHost.SceneObjectsOf(typeof(GameObject), false)) if (g.name == name) return g;
             return null;
         }
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (GameObject g in EngineHost.SceneObjectsOf(typeof(GameObject), false)) if (g.tag == tag) return g;
-            return null;
-        }
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
 
         // Copies the object, its components (shallow, then Remap) and its children, unregistered
         // messages: the caller activates the copy once references are fixed up.
@@ -257,14 +230,11 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
 
         internal override Object Copy()
         {
@@ -274,7 +244,7 @@ namespace UnityEngine
         }
 
         // After Instantiate: references to objects inside the copied hierarchy are pointed at the
-        // copies (plain fields, arrays and lists of the script's own type chain).
+        // copies (plain fields and arrays of the script's own type chain).
         internal virtual void Remap(Dictionary<Object, Object> map)
         {
             for (var type = GetType(); type != typeof(MonoBehaviour) && type != typeof(Behaviour)
@@ -295,13 +265,6 @@ namespace UnityEngine
                         {
                             if (copy.GetValue(i) is Object e && map.TryGetValue(e, out var te)) copy.SetValue(te, i);
                         }
-                        f.SetValue(this, copy);
-                    }
-                    else if (v is IList list && !(v is Array) && f.FieldType.IsGenericType
-                             && typeof(Object).IsAssignableFrom(f.FieldType.GetGenericArguments()[0]))
-                    {
-                        var copy = (IList)Activator.CreateInstance(v.GetType());
-                        foreach (var e in list) copy.Add(e is Object eo && map.TryGetValue(eo, out var te) ? te : e);
                         f.SetValue(this, copy);
                     }
                 }
@@ -331,8 +294,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new ArgumentNullException(nameof(routine));
@@ -353,7 +314,6 @@ namespace UnityEngine
             if (routine != null) EngineHost.StopCoroutines(this, c => c.routine == routine);
         }
         public void StopAllCoroutines() => EngineHost.StopCoroutines(this, null);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -366,7 +326,6 @@ namespace UnityEngine
         internal Transform() { }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
         public Transform GetChild(int i) => _children[i];
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
@@ -374,16 +333,6 @@ namespace UnityEngine
         {
             for (var t = this; t != null; t = t._parent) if (t == p) return true;
             return false;
-        }
-        public Transform Find(string path)
-        {
-            var t = this;
-            foreach (var part in path.Split('/'))
-            {
-                t = t._children.Find(c => c.name == part);
-                if (t == null) return null;
-            }
-            return t;
         }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -416,7 +365,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _lp; set => _lp = value; }
         public Quaternion localRotation { get => _lr; set => _lr = value; }
         public Vector3 localScale { get => _ls; set => _ls = value; }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -440,32 +388,21 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent != null ? Vector3.Scale(_parent.lossyScale, _ls) : _ls;
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _lp = p; _lr = r; }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 worldUp)
         {
             var dir = target - position;
             if (dir.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(dir, worldUp);
-        }
-        public void Translate(Vector3 v, Space space = Space.Self) =>
-            position += space == Space.Self ? TransformDirection(v) : v;
-        public void Rotate(Vector3 euler, Space space = Space.Self)
-        {
-            var q = Quaternion.Euler(euler);
-            if (space == Space.Self) _lr = _lr * q;
-            else rotation = q * rotation;
         }
     }
 
@@ -534,8 +471,6 @@ namespace UnityEngine
     {
         public virtual bool isDone => true;
         public virtual float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -550,12 +485,6 @@ namespace UnityEngine
     {
         AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration
     }
-
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
 }
 
 namespace AOT

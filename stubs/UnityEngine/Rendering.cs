@@ -6,19 +6,16 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum LightType { Spot, Directional, Point, Area }
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Color = 2, Depth = 3, Nothing = 4 }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
     public sealed class Mesh : Object
     {
         readonly List<int[]> _indices = new() { Array.Empty<int>() };
-        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
         public Bounds bounds { get; set; }
-        public int vertexCount => vertices.Length;
         public int subMeshCount
         {
             get => _indices.Count;
@@ -28,28 +25,12 @@ namespace UnityEngine
                 if (value >= 1 && _indices.Count > value) _indices.RemoveRange(value, _indices.Count - value);
             }
         }
-        public int[] triangles { get => GetTriangles(0); set => SetTriangles(value, 0); }
-        public int[] GetTriangles(int submesh) => (int[])_indices[submesh].Clone();
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public uint GetIndexCount(int submesh) => (uint)_indices[submesh].Length;
         public void SetTriangles(int[] tris, int submesh)
         {
             if (submesh >= subMeshCount) subMeshCount = submesh + 1;
             _indices[submesh] = (int[])(tris ?? Array.Empty<int>()).Clone();
         }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0)
-            {
-                bounds = default;
-                return;
-            }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (var v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-        public void RecalculateNormals() { }
     }
 
     public sealed class MeshFilter : Component
@@ -63,7 +44,6 @@ namespace UnityEngine
         Material[] _materials = Array.Empty<Material>();
         bool _instanced;
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && go.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -95,7 +75,7 @@ namespace UnityEngine
             set => sharedMaterials = value;
         }
 
-        protected virtual Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
+        Bounds LocalBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
 
         // The world box around the mesh's local bounds carried through the transform.
         public Bounds bounds
@@ -114,8 +94,6 @@ namespace UnityEngine
             }
         }
 
-        public Bounds localBounds => LocalBounds;
-
         internal override Object Copy()
         {
             var r = (Renderer)base.Copy();
@@ -125,12 +103,6 @@ namespace UnityEngine
     }
 
     public sealed class MeshRenderer : Renderer { }
-
-    public sealed class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        protected override Bounds LocalBounds => sharedMesh?.bounds ?? default;
-    }
 
     public sealed class Shader : Object
     {
@@ -161,7 +133,6 @@ namespace UnityEngine
     {
         Dictionary<int, Vector4> _vectors = new();
         Dictionary<int, float> _floats = new();
-        Dictionary<int, Texture> _textures = new();
         HashSet<string> _keywords = new();
 
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
@@ -173,12 +144,10 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
-        public bool HasProperty(int id) => _vectors.ContainsKey(id) || _floats.ContainsKey(id) || _textures.ContainsKey(id);
+        public bool HasProperty(int id) => _vectors.ContainsKey(id) || _floats.ContainsKey(id);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public void SetColor(int id, Color c) => _vectors[id] = c;
         public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
@@ -192,10 +161,6 @@ namespace UnityEngine
         public void SetFloat(string name, float f) => SetFloat(Shader.PropertyToID(name), f);
         public float GetFloat(int id) => _floats.TryGetValue(id, out var f) ? f : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetTexture(int id, Texture t) => _textures[id] = t;
-        public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
-        public Texture GetTexture(int id) => _textures.TryGetValue(id, out var t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
 
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
@@ -210,7 +175,6 @@ namespace UnityEngine
         {
             _vectors = new Dictionary<int, Vector4>(m._vectors);
             _floats = new Dictionary<int, float>(m._floats);
-            _textures = new Dictionary<int, Texture>(m._textures);
             _keywords = new HashSet<string>(m._keywords);
         }
 
@@ -245,8 +209,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = c;
         }
         public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
 
@@ -275,12 +237,8 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float depth { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public int cullingMask { get; set; } = -1;
-        public bool allowHDR { get; set; }
-        public bool allowMSAA { get; set; }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public float aspect { get => _aspect ?? (Screen.height > 0 ? (float)Screen.width / Screen.height : 1f); set => _aspect = value; }
@@ -324,12 +282,6 @@ namespace UnityEngine
         {
             var origin = ScreenToWorldPoint(new Vector3(s.x, s.y, nearClipPlane));
             return new Ray(origin, orthographic ? transform.forward : origin - transform.position);
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            var s = WorldToScreenPoint(p);
-            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
         }
     }
 }

@@ -30,13 +30,9 @@ namespace UnityEngine
         }
 
         public static float realtimeSinceStartup => simulated ? (float)_sim : (float)Real;
-        public static double realtimeSinceStartupAsDouble => simulated ? _sim : Real;
         public static float time => _time;
-        public static float unscaledTime => _time;
-        public static float timeSinceLevelLoad => _time;
         public static float deltaTime => _dt;
         public static float unscaledDeltaTime => _dt;
-        public static float smoothDeltaTime => _dt;
         public static int frameCount => _frames;
         public static float timeScale { get; set; } = 1f;
     }
@@ -58,7 +54,6 @@ namespace UnityEngine
         public static int width => _set ? _w : currentResolution.width;
         public static int height => _set ? _h : currentResolution.height;
         public static bool fullScreen { get; set; }
-        public static float dpi => 72f;
         public static void SetResolution(int width, int height, bool fullscreen)
         {
             _w = width;
@@ -122,8 +117,6 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; } = true;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
         public static string productName => "Pip";
         public static string version => "1.0.0";
         public static string persistentDataPath => Made(Path.Combine(Data, "persistent"));
@@ -139,24 +132,11 @@ namespace UnityEngine
         public static void Quit(int exitCode) => Quit();
         public static void OpenURL(string url) => Console.WriteLine("[OpenURL] " + url);
 
-        static readonly Dictionary<string, SystemLanguage> Languages = new()
-        {
-            ["af"] = SystemLanguage.Afrikaans, ["ar"] = SystemLanguage.Arabic, ["eu"] = SystemLanguage.Basque,
-            ["be"] = SystemLanguage.Belarusian, ["bg"] = SystemLanguage.Bulgarian, ["ca"] = SystemLanguage.Catalan,
-            ["zh"] = SystemLanguage.ChineseSimplified, ["cs"] = SystemLanguage.Czech, ["da"] = SystemLanguage.Danish,
-            ["nl"] = SystemLanguage.Dutch, ["en"] = SystemLanguage.English, ["et"] = SystemLanguage.Estonian,
-            ["fo"] = SystemLanguage.Faroese, ["fi"] = SystemLanguage.Finnish, ["fr"] = SystemLanguage.French,
-            ["de"] = SystemLanguage.German, ["el"] = SystemLanguage.Greek, ["he"] = SystemLanguage.Hebrew,
-            ["hu"] = SystemLanguage.Hungarian, ["is"] = SystemLanguage.Icelandic, ["id"] = SystemLanguage.Indonesian,
-            ["it"] = SystemLanguage.Italian, ["ja"] = SystemLanguage.Japanese, ["ko"] = SystemLanguage.Korean,
-            ["lv"] = SystemLanguage.Latvian, ["lt"] = SystemLanguage.Lithuanian, ["nb"] = SystemLanguage.Norwegian,
-            ["nn"] = SystemLanguage.Norwegian, ["no"] = SystemLanguage.Norwegian, ["pl"] = SystemLanguage.Polish,
-            ["pt"] = SystemLanguage.Portuguese, ["ro"] = SystemLanguage.Romanian, ["ru"] = SystemLanguage.Russian,
-            ["sr"] = SystemLanguage.SerboCroatian, ["hr"] = SystemLanguage.SerboCroatian, ["sk"] = SystemLanguage.Slovak,
-            ["sl"] = SystemLanguage.Slovenian, ["es"] = SystemLanguage.Spanish, ["sv"] = SystemLanguage.Swedish,
-            ["th"] = SystemLanguage.Thai, ["tr"] = SystemLanguage.Turkish, ["uk"] = SystemLanguage.Ukrainian,
-            ["vi"] = SystemLanguage.Vietnamese,
-        };
+        const string Codes = " af:Afrikaans ar:Arabic eu:Basque be:Belarusian bg:Bulgarian ca:Catalan zh:ChineseSimplified cs:Czech " +
+            "da:Danish nl:Dutch en:English et:Estonian fo:Faroese fi:Finnish fr:French de:German el:Greek he:Hebrew " +
+            "hu:Hungarian is:Icelandic id:Indonesian it:Italian ja:Japanese ko:Korean lv:Latvian lt:Lithuanian " +
+            "nb:Norwegian nn:Norwegian no:Norwegian pl:Polish pt:Portuguese ro:Romanian ru:Russian sr:SerboCroatian " +
+            "hr:SerboCroatian sk:Slovak sl:Slovenian es:Spanish sv:Swedish th:Thai tr:Turkish uk:Ukrainian vi:Vietnamese";
 
         // From LC_ALL, else LANG ("de_DE.UTF-8" is German); English when unset or unknown.
         public static SystemLanguage systemLanguage
@@ -168,7 +148,8 @@ namespace UnityEngine
                 if (string.IsNullOrEmpty(v)) return SystemLanguage.English;
                 var code = v.Split('_', '.', '-', '@')[0].ToLowerInvariant();
                 if (code == "zh" && (v.Contains("TW") || v.Contains("HK") || v.Contains("Hant"))) return SystemLanguage.ChineseTraditional;
-                return Languages.TryGetValue(code, out var lang) ? lang : SystemLanguage.English;
+                var at = Codes.IndexOf(" " + code + ":", StringComparison.Ordinal);
+                return at < 0 ? SystemLanguage.English : Enum.Parse<SystemLanguage>(Codes.Substring(at + code.Length + 2).Split(' ')[0]);
             }
         }
     }
@@ -178,7 +159,6 @@ namespace UnityEngine
         public static string deviceName => Environment.MachineName;
         public static string operatingSystem =>
             Application.platform == RuntimePlatform.OSXPlayer ? "Mac OS X 14.0.0" : System.Runtime.InteropServices.RuntimeInformation.OSDescription;
-        public static string deviceModel => "Mac";
     }
 
     // Kept in $PIP_DATA/prefs.json as {"ints":{},"floats":{},"strings":{}}, read on first use.
@@ -247,8 +227,12 @@ namespace UnityEngine
                 var root = new JsonObject { ["ints"] = new JsonObject(), ["floats"] = new JsonObject(), ["strings"] = new JsonObject() };
                 foreach (var pair in _all)
                 {
-                    var section = pair.Value is int ? "ints" : pair.Value is float ? "floats" : "strings";
-                    root[section][pair.Key] = JsonValue.Create(pair.Value);
+                    root[pair.Value is int ? "ints" : pair.Value is float ? "floats" : "strings"][pair.Key] = pair.Value switch
+                    {
+                        int i => JsonValue.Create(i),
+                        float f => JsonValue.Create(f),
+                        _ => JsonValue.Create((string)pair.Value)
+                    };
                 }
                 Directory.CreateDirectory(Application.Data);
                 var tmp = FilePath + ".tmp";
@@ -266,7 +250,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { _bytes = bytes; }
         public string text => System.Text.Encoding.UTF8.GetString(_bytes).TrimStart('\uFEFF');
         public byte[] bytes => _bytes;
-        public long dataSize => _bytes.Length;
         public override string ToString() => text;
     }
 
@@ -337,22 +320,14 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static void UnloadAsset(Object asset) { }
     }
 
     public static class Debug
     {
-        public static bool isDebugBuild => false;
         public static void Log(object message) => Console.WriteLine(Text(message));
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + Text(message));
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.WriteLine("Error: " + Text(message));
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Console.WriteLine("Error: " + exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
         static string Text(object m) => m == null ? "Null" : m is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : m.ToString();
     }
 }
