@@ -3,9 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using GLTFast;
-using GLTFast.Loading;
-using GLTFast.Logging;
-using GLTFast.Materials;
 using Kirurobo;
 using DordaRia.Life;
 using UnityEngine;
@@ -257,7 +254,7 @@ namespace DordaRia.Probe
       else if (!_sleeping && now - _lastMoveAt > _args.SleepAfterSeconds)
         Sleep();
 
-      var left = (UniWindowController.GetMouseButtons() & MouseButtons.Left) != 0;
+      var left = (UniWindowController.GetMouseButtons() & UniWindowController.MouseButton.Left) != 0;
       var onPet = PetAt(cursor);
       var wantThrough = onPet == null && _held == null;
       // Click-through is turned off only while the cursor is over a pet or a pet is held, so the
