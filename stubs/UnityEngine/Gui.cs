@@ -295,7 +295,7 @@ namespace UnityEngine
             if (Boxes.Count == 0) return;
             var box = Boxes.Pop();
             var used = box.horizontal ? box.rowHeight : box.cursor.y;
-            if (Top != null) Advance(Top, box.horizontal ? box.width : box.width, used);
+            if (Top != null) Advance(Top, box.width, used);
         }
 
         public static GUILayoutOption Width(float w) => new GUILayoutOption('w', w);
@@ -316,7 +316,6 @@ namespace UnityEngine
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Nest(true);
         public static void EndHorizontal() => Close();
         public static void BeginVertical(params GUILayoutOption[] options) => Nest(false);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Nest(false);
         public static void EndVertical() => Close();
         public static Vector2 BeginScrollView(Vector2 scroll, params GUILayoutOption[] options)
         {
@@ -335,9 +334,6 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options) => Label(text, GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) =>
             GUI.Record("label", Place(style, text, options), text);
-        public static void Box(string text, params GUILayoutOption[] options) => Box(text, GUI.skin.box, options);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) =>
-            GUI.Record("box", Place(style, text, options), text);
         public static bool Button(string text, params GUILayoutOption[] options) => Button(text, GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) =>
             GUI.Clickable("button", Place(style, text, options), text);

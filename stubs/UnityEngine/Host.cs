@@ -21,7 +21,6 @@ namespace UnityEngine
         public bool Enabled;
         public string Texture;
         public float Alpha;
-        public override string ToString() => $"{Kind} \"{Text}\"{(Enabled ? "" : " (disabled)")}";
     }
 
     public static class EngineHost
@@ -69,22 +68,13 @@ namespace UnityEngine
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
                 .Where(x => x.a != null)
-                .OrderBy(x => Order(x.a.loadType));
+                .OrderBy(x => x.a.loadType);
             foreach (var (m, _) in methods)
             {
                 try { m.Invoke(null, null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
             }
         }
-
-        static int Order(RuntimeInitializeLoadType t) => t switch
-        {
-            RuntimeInitializeLoadType.SubsystemRegistration => 0,
-            RuntimeInitializeLoadType.AfterAssembliesLoaded => 1,
-            RuntimeInitializeLoadType.BeforeSplashScreen => 2,
-            RuntimeInitializeLoadType.BeforeSceneLoad => 3,
-            _ => 4
-        };
 
         public static void Frame()
         {

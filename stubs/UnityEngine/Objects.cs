@@ -481,9 +481,10 @@ namespace UnityEngine
         public RuntimeInitializeLoadType loadType { get; }
     }
 
+    // In the order the host runs them.
     public enum RuntimeInitializeLoadType
     {
-        AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration
+        SubsystemRegistration, AfterAssembliesLoaded, BeforeSplashScreen, BeforeSceneLoad, AfterSceneLoad
     }
 }
 
