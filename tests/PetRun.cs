@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using PipServer;
 using Xunit;
 
 namespace Pip.Tests
