@@ -43,6 +43,7 @@ namespace Pip.Tests
             psi.Environment["PIP_ORIGIN"] = Server.Origin;
             psi.Environment["PIP_SIMCLOCK"] = "1";
             psi.Environment["LANG"] = "en_US.UTF-8";
+            psi.Environment["HOME"] = Data;
             if (monitors != null) psi.Environment["PIP_MONITORS"] = monitors;
             _player = new Process { StartInfo = psi };
             _player.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };

@@ -15,8 +15,8 @@ namespace DordaRia.Life
         public PetModes()
         {
             PetMode m;
-            // A pet is never started hidden: there may be no tray to bring it back.
-            Chosen = Enum.TryParse(PlayerPrefs.GetString(Key, ""), out m) && m != PetMode.Hidden ? m : PetMode.Active;
+            // A hidden pet starts hidden; the menu always offers "show" then.
+            Chosen = Enum.TryParse(PlayerPrefs.GetString(Key, ""), out m) ? m : PetMode.Active;
         }
 
         public PetMode Chosen { get; private set; }

@@ -136,7 +136,10 @@ static class Program
             var clips = string.Join(",", anim.Cast<AnimationState>().Where(a => anim.IsPlaying(a.name)).Select(a => a.name));
             s.AppendLine($"model {go.name} shown {go.activeInHierarchy} clip {clips} at {V(go.transform.position)} scale {go.transform.localScale.x.ToString("0.###", CultureInfo.InvariantCulture)}");
             var parts = go.GetComponentsInChildren<MeshRenderer>(true);
+            if (uwc != null && Camera.main != null && parts.Length > 0) s.AppendLine("  on screen " + OnScreen(parts, uwc));
             s.AppendLine("  parts " + string.Join(", ", parts.Where(r => r.gameObject.activeInHierarchy).Select(r => r.gameObject.name)));
+            var turned = go.GetComponentsInChildren<Transform>(true).Where(t => t != go.transform && t.localRotation != Quaternion.identity);
+            s.AppendLine("  turned " + string.Join(", ", turned.Select(t => t.name)));
             var looks = parts.SelectMany(r => r.sharedMaterials).Where(m => m != null)
                 .Select(m => m.name + " #" + ColorUtility.ToHtmlStringRGB(m.GetColor("baseColorFactor"))).Distinct();
             s.AppendLine("  look " + string.Join(", ", looks));
@@ -145,7 +148,7 @@ static class Program
         {
             if (g.Kind == "texture")
             {
-                if (!string.IsNullOrEmpty(g.Texture)) s.AppendLine("  texture " + g.Texture);
+                s.AppendLine("  texture " + g.Texture);
             }
             else if (!string.IsNullOrEmpty(g.Text))
             {
@@ -153,6 +156,21 @@ static class Program
             }
         }
         return s.ToString();
+    }
+
+    // Where the model's parts are on the desktop: their bounds through the camera, then the window.
+    static string OnScreen(MeshRenderer[] parts, UniWindowController uwc)
+    {
+        float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
+        foreach (var r in parts.Where(r => r.gameObject.activeInHierarchy))
+            for (var i = 0; i < 8; i++)
+            {
+                var b = r.bounds;
+                var p = Camera.main.WorldToScreenPoint(b.center + Vector3.Scale(b.extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2f - 1)));
+                var d = uwc.windowPosition + new Vector2(p.x * uwc.windowSize.x / UnityEngine.Screen.width, p.y * uwc.windowSize.y / UnityEngine.Screen.height);
+                x0 = Math.Min(x0, d.x); y0 = Math.Min(y0, d.y); x1 = Math.Max(x1, d.x); y1 = Math.Max(y1, d.y);
+            }
+        return V(new Vector2(x0, y0)) + "-" + V(new Vector2(x1, y1));
     }
 
     static string V(Vector2 v) => $"({v.x.ToString("0", CultureInfo.InvariantCulture)}, {v.y.ToString("0", CultureInfo.InvariantCulture)})";

@@ -198,7 +198,7 @@ namespace UnityEngine
                 rect = Rect.MinMaxRect(Mathf.Min(a.x, b.x, c.x, d.x), Mathf.Min(a.y, b.y, c.y, d.y),
                     Mathf.Max(a.x, b.x, c.x, d.x), Mathf.Max(a.y, b.y, c.y, d.y));
             }
-            var item = new GuiItem { Kind = kind, Rect = rect, Text = text ?? "", Enabled = enabled, Texture = tex?.name, Alpha = color.a };
+            var item = new GuiItem { Kind = kind, Rect = rect, Text = text ?? "", Enabled = enabled, Texture = Describe(tex), Alpha = color.a };
             _building?.Add(item);
             return item;
         }
@@ -224,6 +224,11 @@ namespace UnityEngine
         public static bool Button(Rect r, string text, GUIStyle style) => Clickable("button", r, text);
         public static bool Toggle(Rect r, bool value, string text) => Clickable("toggle", r, text) ? !value : value;
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, text);
+        // A texture by its Resources name; a drawn one by its size and the colour at its centre.
+        static string Describe(Texture tex) =>
+            tex == null ? null : !string.IsNullOrEmpty(tex.name) ? tex.name
+            : tex is Texture2D t ? $"{t.width}x{t.height} #{ColorUtility.ToHtmlStringRGB(t.GetPixel(t.width / 2, t.height / 2))}" : "texture";
+
         public static void DrawTexture(Rect r, Texture image) => Record("texture", r, null, image);
         public static void DrawTexture(Rect r, Texture image, ScaleMode mode) => Record("texture", r, null, image);
     }
