@@ -32,11 +32,6 @@ namespace DordaRia.Life
                 {
                     var id = PlayerPrefs.GetString(Key, "pip");
                     _current = Load(id) ?? Load("pip");
-                    if (_current == null)
-                    {
-                        Debug.LogError("[Pet] Resources/characters/pip.json did not load: a bare pip instead");
-                        _current = new CharacterManifest { Id = "pip", Name = "Pip", CanFly = true };
-                    }
                 }
                 return _current;
             }
