@@ -51,7 +51,7 @@ namespace Pip.Tests
             _player.Start();
             _player.BeginOutputReadLine();
             _player.BeginErrorReadLine();
-            _seen = 0;
+            _seen = Output.Length;
             return this;
         }
 
