@@ -134,7 +134,7 @@ static class Program
         {
             var go = anim.gameObject;
             var clips = string.Join(",", anim.Cast<AnimationState>().Where(a => anim.IsPlaying(a.name)).Select(a => a.name));
-            s.AppendLine($"model {go.name} shown {go.activeInHierarchy} clip {clips} at {V(go.transform.position)} scale {go.transform.localScale.x.ToString("0.###", CultureInfo.InvariantCulture)}");
+            s.AppendLine($"model {go.name} shown {go.activeInHierarchy} clip {clips} at {V(go.transform.position)} scale {go.transform.lossyScale.x.ToString("0.###", CultureInfo.InvariantCulture)}");
             var parts = go.GetComponentsInChildren<MeshRenderer>(true);
             if (uwc != null && Camera.main != null && parts.Length > 0) s.AppendLine("  on screen " + OnScreen(parts, uwc));
             s.AppendLine("  parts " + string.Join(", ", parts.Where(r => r.gameObject.activeInHierarchy).Select(r => r.gameObject.name)));
