@@ -1801,6 +1801,8 @@ namespace DordaRia
         {
             _sleeping = false;
             Application.targetFrameRate = _args.Fps;
+            // Waking counts as movement, so it does not doze off again on the next frame.
+            _lastMoveAt = Time.realtimeSinceStartup;
             // After a long sleep the wake is a happy one.
             Play(Time.realtimeSinceStartup - _sleptAt > LongSleepSeconds ? "happy" : "wave");
             Debug.Log($"[P0] wake (fps {_args.Fps})");
