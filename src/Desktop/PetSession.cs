@@ -507,7 +507,7 @@ namespace DordaRia.Desktop
 
             Provider.FromServer(res["provider"]);   // the logo, and the 4-state wire for the next companion
             // The site's language (PIP-DESK-1 D27). Only when it says one: a missing one keeps the current.
-            Strings.SetServerLocale(res["locale"]?.Type == JTokenType.String ? (string)res["locale"] : null);
+            if (res["locale"]?.Type == JTokenType.String) Strings.SetServerLocale((string)res["locale"]);
 
             ModelOffered?.Invoke(res["model"]);
 
