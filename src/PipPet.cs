@@ -619,7 +619,7 @@ namespace DordaRia
 
         private void GreetOnce()
         {
-            if (_greeted || _model == null || !_model.activeSelf || IsAway)
+            if (_greeted || _model == null || !_model.activeSelf || IsAway || _sleeping)
             {
                 return;
             }
