@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DordaRia.Desktop;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Pip.Tests
+{
+    public class MenuTests
+    {
+        // A right-click on pip's body opens the menu; the pause lets the opening click pass.
+        static string Menu(PetRun run, params string[] then) =>
+            run.Type(new[] { "move 1714 200", "click right", "wait 0.4" }.Concat(then).ToArray());
+
+        // Sets a remembered pref (section "strings" or "ints") before a start.
+        static void Remember(PetRun run, string section, string key, JToken value)
+        {
+            var file = Path.Combine(run.Data, "prefs.json");
+            var prefs = File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : new JObject();
+            prefs[section] = prefs[section] ?? new JObject();
+            prefs[section][key] = value;
+            File.WriteAllText(file, prefs.ToString());
+        }
+
+        // Runs frames until the output shows text: socket events come in real time.
+        static string Until(PetRun run, string text, string seen = "")
+        {
+            for (var i = 0; i < 300 && !seen.Contains(text); i++) seen += run.Type("wait 0.1");
+            return seen;
+        }
+
+        // Links the pet through the menu and the site's page, and waits for its socket's hello.
+        static void Link(PetRun run)
+        {
+            Menu(run, "button Link to Sellalor", "wait 0.5");
+            Assert.True(run.Server.Confirm((string)run.Server.Received()["codes"]["pet"]));
+            Until(run, "[Pet] hello", run.Type("wait 3.5"));
+        }
+
+        // The site says the texts; a hello after them marks when they have been handled.
+        static string Say(PetRun run, params string[] texts)
+        {
+            foreach (var t in texts) run.Server.Push("pet.say", new JObject { ["text"] = t });
+            run.Server.Push("pet.hello", new JObject { ["protocol"] = 1 });
+            return Until(run, "[Pet] hello");
+        }
+
+        // Job 7: the menu's rows, each run as a person picks it.
+        [Fact]
+        public void MenuRowsDoWhatTheySay()
+        {
+            using var run = new PetRun();
+            Remember(run, "strings", "sellalor.pet.character", "nox");
+            run.Start();
+            run.Type("wait 1.5");
+            var menu = Menu(run);
+            Assert.Contains("button Mode  ›", menu);
+            Assert.Contains("button Pet  ›", menu);
+            Assert.DoesNotContain("button Hide", menu);
+            Assert.Contains("button ● Send usage statistics", menu);
+            var pets = run.Type("button Pet");
+            Assert.Contains("button Pip", pets);
+            Assert.Contains("button ● Nox", pets);
+            Assert.Contains("model pip shown True", run.Type("button Pip", "wait 0.5"));
+            Assert.Contains("[OpenURL] https://pets.example", Menu(run, "button Open Sellalor"));
+            Menu(run, "button Send usage statistics");
+            Menu(run, "button Update automatically");
+            Menu(run, "button Start at login");
+            Assert.True(File.Exists(Path.Combine(run.Data, "Library/LaunchAgents/com.sellalor.pip.plist")));
+            Menu(run, "button Mode", "button Keep the computer awake");
+            menu = Menu(run);
+            Assert.Contains("button Send usage statistics", menu);
+            Assert.DoesNotContain("● Send usage", menu);
+            Assert.Contains("button ● Update automatically", menu);
+            Assert.Contains("button ● Start at login", menu);
+            Assert.Contains("button ● Keep the computer awake", run.Type("button Mode"));
+            var about = run.Type("button Back", "button About Pip");
+            Assert.Contains("label About Pip", about);
+            Assert.Contains("label Version 1.0.0", about);
+            run.Type("button Close");
+            Assert.NotNull(Record.Exception(() => Menu(run, "button Quit")));
+            Assert.EndsWith("== button Quit", run.Output.TrimEnd());
+        }
+
+        // Job 8: Sleep mode sleeps until a touch, Focus keeps quiet and holds bubbles until it ends, Hidden hides.
+        [Fact]
+        public void ModesActOnThePet()
+        {
+            using var run = new PetRun();
+            run.Start();
+            run.Type("wait 1.5");
+            Link(run);
+            var asleep = Menu(run, "button Mode", "button Sleep", "wait 0.5");
+            Assert.Contains("fps 10", asleep);
+            Assert.Contains("clip sleep", asleep);
+            Assert.Contains("clip sleep", run.Type("move 1500 500", "move 1714 120", "wait 1"));
+            var tapped = run.Type("click left", "wait 0.3");
+            Assert.Contains("fps 60", tapped);
+            Assert.Contains("clip wave", tapped);
+
+            Menu(run, "button Mode", "button Focus", "wait 2");
+            var focus = Say(run, "Hello from the site");
+            Assert.DoesNotContain("Hello from the site", focus);
+            Assert.DoesNotContain("clip wave", focus);
+            Assert.Contains("button Hello from the site", Menu(run, "button Mode", "button Active"));
+            run.Quit();
+
+            Remember(run, "strings", "sellalor.pet.mode", "Hidden");
+            run.Start();
+            var hidden = run.Type("wait 1.5");
+            Assert.DoesNotContain("model pip", hidden);
+            Assert.Contains("clickThrough True", hidden);
+        }
+
+        // Job 18: a quiet reminder to link after about 10 s, at most once per 18 min; to hatch once linked.
+        [Fact]
+        public void NudgesToLinkThenToHatch()
+        {
+            using var run = new PetRun();
+            run.Server.SetAccount(new JObject { ["hatched"] = false });
+            run.Start("-sleepAfter 5000");
+            Assert.DoesNotContain("Link me", run.Type("wait 9"));
+            Assert.Contains("button Link me to Sellalor? Click me.", run.Type("wait 1.5"));
+            // Printed every 10 s, so a 12 s bubble between t=23 and t=1083 would be seen.
+            run.Type("wait 12.5");
+            Assert.DoesNotContain("Link me", run.Type(Enumerable.Range(0, 106).SelectMany(_ => new[] { "wait 10", "print" }).ToArray()));
+            Assert.Contains("label Link your pet", run.Type("wait 8", "button Link me to Sellalor? Click me.", "wait 0.5"));
+            Assert.True(run.Server.Confirm((string)run.Server.Received()["codes"]["pet"]));
+            Assert.Contains("state Unhatched", run.Type("wait 3.5"));
+            run.Quit();
+            run.Start();
+            Assert.Contains("button Your egg is waiting on Sellalor!", run.Type("wait 11"));
+        }
+
+        // Job 19: keep awake from the menu: a ring counts the last 10 of 240 still seconds, then the cursor is nudged.
+        [Fact]
+        public void KeepAwakeCountsDownAndNudges()
+        {
+            using var run = new PetRun();
+            run.Start();
+            run.Type("wait 1.5");
+            Menu(run, "button Mode", "button Keep the computer awake", "move 100 100");
+            Assert.DoesNotContain("texture 32x32", run.Type("wait 229"));
+            var ring = run.Type("wait 6");
+            Assert.Equal(31, ring.Split("texture 32x32 #FFFFFF").Length - 1);
+            Assert.Contains("fps 10", ring);
+            // The nudge moved the cursor and back (no plea for access) and woke the sleeping pet.
+            var nudged = run.Type("wait 5.1");
+            Assert.DoesNotContain("texture 32x32", nudged);
+            Assert.DoesNotContain("Accessibility", nudged);
+            Assert.Contains("fps 60", nudged);
+
+            Menu(run, "button Mode", "button Keep the computer awake", "move 100 100");
+            Assert.DoesNotContain("texture 32x32", run.Type("wait 235"));
+            Assert.Contains("fps 10", run.Type("wait 15"));
+        }
+
+        // Rule: PetMenu's rows follow the state: unlinked, hub linking, hub linked (tester: pet choice;
+        // its pet token links the pet), and a newer version known.
+        [Fact]
+        public void MenuRowsFollowTheState()
+        {
+            using var run = new PetRun();
+            run.Server.SetLatest(new JObject { ["version"] = "1.2.0" });
+            run.Server.SetHub("ann@example.com", true, "hub-pet-token");
+            run.Start();
+            run.Type("wait 1.5");
+            var unlinked = Menu(run);
+            Assert.Contains("button Link to Sellalor…", unlinked);
+            Assert.DoesNotContain("Stay on the desktop", unlinked);
+            Assert.DoesNotContain("button Pet", unlinked);
+            Assert.DoesNotContain("Update to", unlinked);
+            run.Type("button Sign in to the hub…", "wait 0.5");
+            var code = (string)run.Server.Received()["codes"]["hub"];
+            Assert.Contains("button Hub sign-in code: " + code, Menu(run));
+            run.Server.Confirm(code);
+            run.Type("button Hub sign-in code", "wait 3.5");
+            var linked = Menu(run, "wait 30");
+            Assert.Contains("button Signed in as ann@example.com (disabled)", linked);
+            Assert.Contains("button Sign out of the hub", linked);
+            Assert.Contains("button Pet  ›", linked);
+            Assert.Contains("button Unlink from Sellalor", linked);
+            Assert.Contains("button Stay on the desktop while I play", linked);
+            Assert.Contains("button Update to 1.2.0", linked);
+        }
+
+        // Rule: a chosen mode is remembered across a restart.
+        [Fact]
+        public void ChosenModeIsRememberedOnRestart()
+        {
+            using var run = new PetRun();
+            run.Start();
+            run.Type("wait 1.5");
+            Menu(run, "button Mode", "button Sleep");
+            run.Quit();
+            run.Start();
+            var again = run.Type("wait 3");
+            Assert.Contains("fps 10", again);
+            Assert.Contains("clip sleep", again);
+            Assert.Contains("button ● Sleep", Menu(run, "button Mode"));
+        }
+
+        // Rule: Strings fall back to English for a key a locale lacks, and to the key itself; the server's
+        // locale is taken only when the table has it.
+        [Fact]
+        public void StringsFallBack()
+        {
+            var system = Strings.Locale;
+            Strings.SetServerLocale("de");
+            Assert.Equal("Beenden", Strings.T("quit"));
+            var table = (Dictionary<string, Dictionary<string, string>>)typeof(Strings)
+                .GetField("_table", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            table["de"].Remove("menu.mode");
+            Assert.Equal("Mode", Strings.T("menu.mode"));
+            Assert.Equal("no.such.key", Strings.T("no.such.key"));
+            Strings.SetServerLocale("fr");
+            Assert.Equal(system, Strings.Locale);
+        }
+
+        // Rule: nudges wait while a mode other than Active is on and come once it is back; Focus holds
+        // bubbles, and several held ones come out as one count.
+        [Fact]
+        public void BubblesWaitForTheMode()
+        {
+            using var run = new PetRun();
+            run.Start();
+            Menu(run, "button Mode", "button Calm");
+            Assert.DoesNotContain("Link me", run.Type("wait 12"));
+            Assert.Contains("button Link me to Sellalor? Click me.", Menu(run, "button Mode", "button Active", "wait 0.1"));
+            run.Type("wait 12");
+            Link(run);
+            Menu(run, "button Mode", "button Focus");
+            Assert.DoesNotContain("button Two", Say(run, "One", "Two"));
+            var after = Menu(run, "button Mode", "button Active");
+            Assert.Contains("button 2 new things on Sellalor!", after);
+            Assert.Contains("[OpenURL] https://pets.example", run.Type("button 2 new things"));
+        }
+
+        // Rule: the keep-awake row turns every kind of nudging off when any is on; turning autostart
+        // off in the menu is a choice the first link keeps.
+        [Fact]
+        public void SwitchesKeepTheChoice()
+        {
+            using var run = new PetRun();
+            Remember(run, "ints", "sellalor.pet.nosleepKeys", 1);
+            run.Start();
+            run.Type("wait 1.5");
+            Assert.Contains("button ● Keep the computer awake", Menu(run, "button Mode"));
+            run.Type("button Keep the computer awake");
+            Assert.Contains("button Keep the computer awake", Menu(run, "button Mode"));
+            var plist = Path.Combine(run.Data, "Library/LaunchAgents/com.sellalor.pip.plist");
+            Menu(run, "button Start at login");
+            Assert.True(File.Exists(plist));
+            Menu(run, "button Start at login");
+            Link(run);
+            Assert.False(File.Exists(plist));
+        }
+    }
+}
