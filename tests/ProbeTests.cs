@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Pip.Tests
+{
+    public class ProbeTests
+    {
+        // Where a model's visible parts are on the desktop, and its clip.
+        static (int x, int y, string clip) Spot(string screen, string model)
+        {
+            var m = Regex.Match(screen, $@"model {model} shown True clip (\w*) at .*\n\s+on screen \((-?\d+), (-?\d+)\)");
+            Assert.True(m.Success, screen);
+            return (int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), m.Groups[1].Value);
+        }
+
+        // Job 20: the probe's two pets (the second from -probe2Model) walk on their own, sleep and wake
+        // together with the frame rate, and one can be picked up, carried and dropped.
+        [Fact]
+        public void TwoPetsWalkSleepWakeAndCanBeCarried()
+        {
+            using var run = new PetRun();
+            run.Start("-probe2 -sleepAfter 30 -probe2Model \"" + Path.Combine(AppContext.BaseDirectory, "Resources/nox.glb") + "\"");
+            var first = run.Type("wait 1");
+            Assert.Contains("pets: pip-1 + nox", first);
+            // By 20 s each has made exactly one walk of 150 to 400 px.
+            var later = run.Type("wait 19");
+            Assert.InRange(Math.Abs(Spot(later, "pip").x - Spot(first, "pip").x), 140, 410);
+            Assert.InRange(Math.Abs(Spot(later, "nox").x - Spot(first, "nox").x), 140, 410);
+
+            var asleep = run.Type("wait 16");
+            Assert.Matches(@"clickThrough \w+ fps 10\n", asleep);
+            Assert.Equal(("sleep", "sleep"), (Spot(asleep, "pip").clip, Spot(asleep, "nox").clip));
+
+            // The cursor coming to a sleeping pet wakes both; the other plays wake while this one is carried.
+            var (x, y, _) = Spot(asleep, "pip");
+            var carried = run.Type($"move {x + 60} {y + 100}", "down left", $"move {x + 160} {y + 150}", $"move {x + 360} {y + 300}");
+            Assert.Matches(@"clickThrough \w+ fps 60\n", carried);
+            Assert.Equal("wake", Spot(carried, "nox").clip);
+            Assert.Equal((x + 300, y + 200, "fly"), Spot(carried, "pip"));
+            Assert.Equal((x + 300, y + 200, "happy"), Spot(run.Type("up left", "wait 0.2"), "pip"));
+        }
+    }
+
+    public class UsageTests
+    {
+        static JArray Reports(PetRun run) => (JArray)run.Server.Received()["usage"];
+        static int Posts(PetRun run) => run.Server.Received()["requests"].Count(r => (string)r == "POST /api/pet/usage");
+
+        // Job 17: an hourly report with taps and awake minutes; one that fails is kept and sent on the next
+        // start; switching reports off forgets what was counted.
+        [Fact]
+        public void HourlyReportIsKeptOnFailureAndForgottenWhenOff()
+        {
+            using var run = new PetRun();
+            run.Start("-sleepAfter 4000");
+            run.Server.Fail("/api/pet/usage", 500, 1);
+            run.Type("wait 1", "move 1714 120", "click left", "wait 3580");
+            Assert.Equal(0, Posts(run));
+            run.Type("wait 20");
+            Assert.Equal(1, Posts(run));
+            Assert.Empty(Reports(run));
+            run.Quit();
+
+            run.Start();
+            run.Type("wait 1");
+            var sent = Assert.Single(Reports(run));
+            Assert.Equal((1, 60, 60), ((int)sent["taps"], (int)sent["awakeMin"], (int)sent["periodMin"]));
+
+            run.Type("move 1714 120", "click left", "wait 1");
+            foreach (var _ in "ab")
+                run.Type("move 1714 200", "click right", "wait 0.5", "button Send usage statistics", "wait 0.5");
+            run.Quit();
+            run.Start();
+            run.Type("wait 1");
+            Assert.Single(Reports(run));
+        }
+
+        // Usage: a period with no touches and under a minute awake is not reported; a minute awake or one
+        // touch is; a 4xx answer is not kept, a cut connection is, for the next start.
+        [Fact]
+        public void QuietPeriodsAreDroppedAndOnlyServerTroubleIsKept()
+        {
+            using var run = new PetRun();
+            run.Start("-sleepAfter 45");
+            run.Type("wait 3610");
+            Assert.Equal(0, Posts(run));
+
+            run.Server.Fail("/api/pet/usage", 400, 1);
+            var refused = run.Type("move 500 500", "wait 40", "move 600 600", "wait 3560");
+            Assert.Contains("[Pet] usage report refused: 400", refused);
+
+            run.Server.Fail("/api/pet/usage", 0, 1);
+            run.Type("move 1714 120", "click left", "wait 3600");
+            Assert.Equal(2, Posts(run));
+            Assert.Empty(Reports(run));
+            run.Quit();
+
+            run.Start();
+            run.Type("wait 1");
+            var kept = Assert.Single(Reports(run));
+            Assert.Equal((1, 1), ((int)kept["taps"], (int)kept["awakeMin"]));
+        }
+    }
+}
