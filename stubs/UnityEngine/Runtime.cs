@@ -121,7 +121,8 @@ namespace UnityEngine
         public static string version => "1.0.0";
         public static string persistentDataPath => Made(Path.Combine(Data, "persistent"));
         public static string temporaryCachePath => Made(Path.Combine(Data, "cache"));
-        public static string dataPath => Path.Combine(Data, "app", "Pip.app", "Contents");
+        // The app bundle the player runs from is installed in the data folder.
+        public static string dataPath => Made(Path.Combine(Data, "app", "Pip.app", "Contents"));
         public static string streamingAssetsPath => Path.Combine(dataPath, "Resources", "Data", "StreamingAssets");
 
         public static RuntimePlatform platform =>
