@@ -15,27 +15,6 @@ namespace Pip.Tests
         static readonly byte[] Dmg = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
         static string Sha(byte[] b) => Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
 
-        static void Link(PetRun run)
-        {
-            run.Type("wait 0.5", "move 1714 200", "click right", "wait 0.5", "button Link", "wait 0.2");
-            Assert.True(run.Server.Confirm((string)run.Server.Received()["codes"]["pet"]));
-            run.Type("wait 4");
-        }
-
-        // A socket event, once the pet's socket is open.
-        static void Push(PetRun run, string name, JToken data)
-        {
-            for (int i = 0; i < 50 && run.Server.Push(name, data) == 0; i++) run.Type("wait 0.2");
-        }
-
-        // Runs frames until the output since now says what is awaited (socket events and processes come in real time).
-        static string Until(PetRun run, Func<string, bool> done, string step = "wait 0.2")
-        {
-            var all = "";
-            for (int i = 0; i < 100 && !done(all); i++) all += run.Type(step);
-            return all;
-        }
-
         // The site offers a model: pet.look makes the pet poll again at once.
         static string Offer(PetRun run, string sha)
         {
@@ -45,12 +24,10 @@ namespace Pip.Tests
 
         static string Refresh(PetRun run)
         {
-            var polls = Count(run, "GET /api/pet/me");
-            Push(run, "pet.look", null);
-            return Until(run, _ => Count(run, "GET /api/pet/me") > polls) + run.Type("wait 1");
+            var polls = run.Requests("GET /api/pet/me");
+            run.Push("pet.look", null);
+            return run.Until(_ => run.Requests("GET /api/pet/me") > polls) + run.Type("wait 1");
         }
-
-        static int Count(PetRun run, string request) => run.Server.Received()["requests"].Count(r => (string)r == request);
 
         static PetRun Updatable(PetRun run, JObject mac)
         {
@@ -64,7 +41,7 @@ namespace Pip.Tests
             new JObject { ["file"] = file, ["sha256"] = sha ?? Sha(Dmg), ["bytes"] = bytes };
 
         // Runs frames until the updater has ended (the install step runs a real process).
-        static string UntilUpdateEnds(PetRun run) => Until(run, o => o.Contains("[Update] failed") || o.Contains("[Update] quitting"), "wait 0.5");
+        static string UntilUpdateEnds(PetRun run) => run.Until(o => o.Contains("[Update] failed") || o.Contains("[Update] quitting"), "wait 0.5");
 
         // Job 15: an offered model is downloaded, checked, cached, parked while away, swapped in when home,
         // loaded from the cache on the next start; the bundled hash brings the bundled model back.
@@ -73,16 +50,16 @@ namespace Pip.Tests
         {
             using var run = new PetRun();
             run.Server.SetFile("/files/m.glb", Nox);
-            run.Start();
-            Link(run);
-            Push(run, "pet.state", new JObject { ["state"] = "away" });
-            Assert.Contains("[Pet] away", Until(run, o => o.Contains("[Pet] away")));
+            run.Start().Type("wait 0.5");
+            run.Link();
+            run.Push("pet.state", "{state:'away'}");
+            Assert.Contains("[Pet] away", run.Until("[Pet] away"));
             var away = Offer(run, Sha(Nox));
             Assert.DoesNotContain("model swapped", away);
             Assert.True(File.Exists(Path.Combine(run.Data, "persistent/models", Sha(Nox) + ".glb")));
 
-            Push(run, "pet.state", new JObject { ["state"] = "back" });
-            var home = Until(run, o => o.Contains("model swapped"));
+            run.Push("pet.state", "{state:'back'}");
+            var home = run.Until("model swapped");
             Assert.Contains("[Pet] model swapped: " + Sha(Nox).Substring(0, 12), home);
             Assert.Contains(NoxLook, home);
 
@@ -90,7 +67,7 @@ namespace Pip.Tests
             run.Server.SetAccount(new JObject { ["model"] = null });
             run.Start();
             Assert.Contains(NoxLook, run.Type("wait 1"));
-            Assert.Equal(1, Count(run, "GET /files/m.glb"));
+            Assert.Equal(1, run.Requests("GET /files/m.glb"));
 
             var back = Offer(run, Bundled);
             Assert.Contains("[Pet] model swapped: bundled", back);
@@ -113,7 +90,7 @@ namespace Pip.Tests
             Assert.DoesNotContain("model swapped", run.Type("wait 1"));
             Assert.False(File.Exists(cached));
 
-            Link(run);
+            run.Link();
             var wrong = Offer(run, Sha(Nox));
             Assert.Contains("[Pet] model hash mismatch, keeping the current one", wrong);
             Assert.DoesNotContain("model swapped", wrong);
@@ -134,7 +111,7 @@ namespace Pip.Tests
             run.Start();
             Assert.DoesNotContain("1.2.0", run.Type("wait 29"));
             Assert.Contains("button Version 1.2.0 is here. Click to update.", run.Type("wait 2"));
-            Assert.Contains("button Update to 1.2.0", run.Type("move 1714 200", "click right", "wait 0.5"));
+            Assert.Contains("button Update to 1.2.0", run.Menu());
             Assert.Contains("label Version 1.2.0 is available.", run.Type("button About", "wait 0.5"));
 
             var log = run.Type("button Version 1.2.0 is here") + UntilUpdateEnds(run);
@@ -160,9 +137,9 @@ namespace Pip.Tests
             Assert.Contains("[OpenURL] https://pets.example/download", run.Type("button Version 1.2.0 is here", "wait 1"));
 
             run.Server.SetLatest(new JObject { ["version"] = "1.2.0", ["mac"] = Mac(sha: Sha(Dmg).Substring(0, 63)) });
-            run.Type("move 1714 200", "click right", "wait 0.5", "button About", "wait 0.5");
+            run.Menu("button About", "wait 0.5");
             Assert.Contains("[OpenURL] https://pets.example/download", run.Type("button Update now", "wait 1"));
-            Assert.Equal(0, Count(run, "GET /Pip-1.2.0.dmg"));
+            Assert.Equal(0, run.Requests("GET /Pip-1.2.0.dmg"));
         }
 
         // Updater: a download of the wrong size, or with the wrong sha256, fails with the Failed bubble
@@ -178,7 +155,8 @@ namespace Pip.Tests
             Assert.Contains("button The update didn't work. Click to download it.", size);
 
             run.Server.SetLatest(new JObject { ["version"] = "1.2.0", ["mac"] = Mac(sha: Sha(Nox)) });
-            run.Type("wait 15", "move 1714 200", "click right", "wait 0.5", "button About", "wait 0.5", "button Update now");
+            run.Type("wait 15");
+            run.Menu("button About", "wait 0.5", "button Update now");
             var hash = UntilUpdateEnds(run);
             Assert.Contains("[Update] failed: sha256 " + Sha(Dmg), hash);
             Assert.Contains("button The update didn't work. Click to download it.", hash);

@@ -13,10 +13,6 @@ namespace Pip.Tests
         const string LinkRow = "button Link to Sellalor…";
         const string Expired = "button The link code ran out. Click me for a new one.";
 
-        // Right-clicks the pet, then picks a menu row by its label.
-        static string Menu(PetRun run, string row = null) =>
-            run.Type("move 1714 200", "click right", "wait 0.5", row == null ? "wait 0.1" : "button " + row, "wait 0.1");
-
         // The keychain stand-in, as a person's machine has it: (exit code, stored value).
         static (int, string) Keychain(PetRun run, string args)
         {
@@ -34,7 +30,7 @@ namespace Pip.Tests
         // Links through the menu and the page it opened, confirmed as the person on /my/pet does.
         static string Link(PetRun run)
         {
-            var shown = Menu(run, "Link to Sellalor…");
+            var shown = run.Menu("button Link to Sellalor…", "wait 0.1");
             var page = Regex.Match(shown, @"\[OpenURL\] https://pets\.example(/my/pet\?code=(\w+))");
             Assert.True(page.Success, shown);
             Assert.Contains("label " + page.Groups[2].Value, shown);
@@ -51,7 +47,7 @@ namespace Pip.Tests
             using var run = new PetRun();
             run.Start();
             Assert.Contains("[Pet] state Unlinked", run.Type("wait 0.5"));
-            var card = Menu(run, "Link to Sellalor…");
+            var card = run.Menu("button Link to Sellalor…", "wait 0.1");
             Assert.Contains("label Link your pet", card);
             Assert.Contains("label Open https://pets.example/my/pet and enter this code:", card);
             var code = (string)run.Server.Received()["codes"]["pet"];
@@ -63,15 +59,14 @@ namespace Pip.Tests
             Assert.Contains("[Pet] linked", linked);
             Assert.Contains("[Pet] state Ready", linked);
             Assert.DoesNotContain("label Link your pet", linked);
-            Assert.Contains("button Unlink from Sellalor", Menu(run));
+            Assert.Contains("button Unlink from Sellalor", run.Menu());
             var token = Stored(run, "pet-token");
             Assert.StartsWith("pet_", token);
 
             run.Quit();
             run.Start();
             Assert.Contains("[Pet] state Ready", run.Type("wait 0.5"));
-            var requests = run.Server.Received()["requests"].Select(r => (string)r).ToList();
-            Assert.Equal(1, requests.Count(r => r == "POST /api/pet/link/start"));
+            Assert.Equal(1, run.Requests("POST /api/pet/link/start"));
             Assert.Equal(token, Stored(run, "pet-token"));
         }
 
@@ -82,14 +77,14 @@ namespace Pip.Tests
             using var run = new PetRun();
             run.Start();
             run.Type("wait 0.5");
-            Menu(run, "Link to Sellalor…");
+            run.Menu("button Link to Sellalor…", "wait 0.1");
             var back = run.Type("button Cancel", "wait 0.1");
             Assert.Contains("[Pet] state Unlinked", back);
             Assert.DoesNotContain("label Link your pet", back);
             Assert.Matches("model pip shown True", back);
 
             run.Server.Fail("/api/pet/link/start", 500, 1);
-            var failed = Menu(run, "Link to Sellalor…");
+            var failed = run.Menu("button Link to Sellalor…", "wait 0.1");
             Assert.Contains("[Pet] state LinkExpired", failed);
             Assert.Contains("button Sellalor is having trouble: the site has a problem (HTTP 500)", failed);
             var retried = run.Type("button Sellalor is having trouble", "wait 0.1");
@@ -113,7 +108,7 @@ namespace Pip.Tests
             using var run = new PetRun();
             run.Start();
             run.Type("wait 0.5");
-            Menu(run, "Link to Sellalor…");
+            run.Menu("button Link to Sellalor…", "wait 0.1");
             run.Server.Fail("/api/pet/link/poll", 503, 1);
             var waiting = run.Type("wait 3.2");
             Assert.Contains("label Still waiting: the site has a problem (HTTP 503)", waiting);
@@ -147,7 +142,7 @@ namespace Pip.Tests
             Assert.Contains("[Hub] this computer is no longer linked", start);
             Assert.Equal(44, Keychain(run, "find-generic-password -a pet-token -s GarlaNix -w").Item1);
             Assert.Equal(44, Keychain(run, "find-generic-password -a hub-token -s GarlaNix -w").Item1);
-            var menu = Menu(run);
+            var menu = run.Menu();
             Assert.Contains(LinkRow, menu);
             Assert.Contains("button Sign in to the hub…", menu);
         }
@@ -160,22 +155,22 @@ namespace Pip.Tests
             run.Start();
             run.Type("wait 0.5");
             Link(run);
-            Assert.Contains("button Stay on the desktop while I play", Menu(run));
-            Assert.Contains("[Pet] stay on the desktop during flights: on", Menu(run, "Stay on the desktop while I play"));
+            Assert.Contains("button Stay on the desktop while I play", run.Menu());
+            Assert.Contains("[Pet] stay on the desktop during flights: on", run.Menu("button Stay on the desktop while I play", "wait 0.1"));
             Assert.True((bool)run.Server.Received()["stay"].Single()["stay"]);
 
             run.Quit();
             int said = run.Server.Received()["socketIn"].Count();
             run.Start();
             run.Type("wait 0.5");
-            Assert.Contains("button ● Stay on the desktop while I play", Menu(run));
+            Assert.Contains("button ● Stay on the desktop while I play", run.Menu());
             for (int i = 0; i < 50 && run.Server.Received()["socketIn"].Count() == said; i++) run.Type("wait 0.2");
             var hello = run.Server.Received()["socketIn"].Skip(said).First();
             Assert.Equal("pet.stay", (string)hello["event"]);
             Assert.True((bool)hello["data"]["stay"]);
-            Menu(run, "Stay on the desktop while I play");
+            run.Menu("button Stay on the desktop while I play", "wait 0.1");
             Assert.False((bool)run.Server.Received()["stay"].Last()["stay"]);
-            Assert.Contains("button Stay on the desktop while I play", Menu(run));
+            Assert.Contains("button Stay on the desktop while I play", run.Menu());
         }
 
         // Job 13: unlink revokes the token on the account and forgets it here, for the next start too.
@@ -186,11 +181,11 @@ namespace Pip.Tests
             run.Start();
             run.Type("wait 0.5");
             var token = Link(run);
-            var gone = Menu(run, "Unlink from Sellalor");
+            var gone = run.Menu("button Unlink from Sellalor", "wait 0.1");
             Assert.Contains("[Pet] state Unlinked", gone);
             Assert.Equal(token, (string)run.Server.Received()["revoked"].Single());
             Assert.Equal("", Stored(run, "pet-token"));
-            Assert.Contains(LinkRow, Menu(run));
+            Assert.Contains(LinkRow, run.Menu());
 
             run.Quit();
             int before = run.Server.Received()["requests"].Count();
@@ -207,10 +202,10 @@ namespace Pip.Tests
             run.Server.SetHub("me@example.com", true, "pet_from_hub");
             run.Start();
             run.Type("wait 0.5");
-            var opened = Menu(run, "Sign in to the hub…");
+            var opened = run.Menu("button Sign in to the hub…", "wait 0.1");
             var code = (string)run.Server.Received()["codes"]["hub"];
             Assert.Contains("[OpenURL] https://garlanix.example/link?code=" + code, opened);
-            Assert.Contains("button Hub sign-in code: " + code, Menu(run));
+            Assert.Contains("button Hub sign-in code: " + code, run.Menu());
             Assert.Contains("[OpenURL] https://garlanix.example/link?code=" + code, run.Type("button Hub sign-in code", "wait 0.1"));
 
             run.Server.Confirm(code);
@@ -219,14 +214,14 @@ namespace Pip.Tests
             Assert.Contains("[Pet] Sellalor link taken from the GarlaNix account", linked);
             Assert.Contains("[Pet] state Ready", linked);
             Assert.Equal("pet_from_hub", Stored(run, "pet-token"));
-            var menu = Menu(run);
+            var menu = run.Menu();
             Assert.Contains("button Signed in as me@example.com (disabled)", menu);
             Assert.Contains("button Pet  ›", menu);
             Assert.Contains("button Nox", run.Type("button Pet  ›", "wait 0.1"));
 
             run.Type("button Back", "wait 0.1", "button Sign out of the hub", "wait 0.1");
             Assert.Single(run.Server.Received()["revoked"]);
-            menu = Menu(run);
+            menu = run.Menu();
             Assert.Contains("button Sign in to the hub…", menu);
             Assert.DoesNotContain("Pet  ›", menu);
             Assert.Equal("", Stored(run, "hub-token"));
@@ -241,7 +236,7 @@ namespace Pip.Tests
             run.Type("wait 0.5");
             var own = Link(run);
             run.Server.SetHub(null, false, "pet_from_hub");
-            Menu(run, "Sign in to the hub…");
+            run.Menu("button Sign in to the hub…", "wait 0.1");
             run.Server.Confirm((string)run.Server.Received()["codes"]["hub"]);
             var linked = run.Type("wait 3.2");
             Assert.Contains("[Hub] computer linked", linked);

@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -13,52 +11,20 @@ namespace Pip.Tests
             var run = new PetRun();
             if (account != null) run.Server.SetAccount(JObject.Parse(account));
             run.Server.Hello = hello;
-            run.Start();
-            run.Type("wait 1", "move 1714 200", "click right", "wait 0.5", "button Link", "wait 0.1");
-            Assert.True(run.Server.Confirm((string)run.Server.Received()["codes"]["pet"]));
-            var seen = run.Type("wait 4");
-            for (int i = 0; i < 50 && ((int)run.Server.Received()["sockets"] == 0 || hello && !seen.Contains("hello: protocol 1")); i++)
-            {
-                Thread.Sleep(100);
-                seen += run.Type("wait 0.2");
-            }
+            run.Start().Type("wait 1");
+            var seen = run.Link();
             Assert.True(!hello || seen.Contains("hello: protocol 1"));
             return run;
         }
 
-        // Runs the clock in small steps until the text shows up.
-        static string Until(PetRun run, string text)
-        {
-            var seen = "";
-            for (int i = 0; i < 50 && !seen.Contains(text); i++)
-            {
-                Thread.Sleep(100);
-                seen += run.Type("wait 0.2");
-            }
-            Assert.Contains(text, seen);
-            return seen;
-        }
-
-        // The server pushes a socket event; then the lines are typed.
-        static string Push(PetRun run, string name, string data, params string[] then)
-        {
-            Assert.Equal(1, run.Server.Push(name, data == null ? null : JToken.Parse(data)));
-            Thread.Sleep(400);
-            return run.Type(then);
-        }
-
-        static int Polls(PetRun run) => run.Server.Received()["requests"].Count(r => (string)r == "GET /api/pet/me");
-
         // Runs the clock in 5 s steps until the pet polls again: the seconds it took and the last step's print.
         static (int, string) NextPoll(PetRun run)
         {
-            int before = Polls(run), s = 0;
+            int before = run.Requests("GET /api/pet/me"), s = 0;
             var seen = "";
-            while (Polls(run) == before && s < 400) { seen = run.Type("wait 5"); s += 5; }
+            while (run.Requests("GET /api/pet/me") == before && s < 400) { seen = run.Type("wait 5"); s += 5; }
             return (s, seen);
         }
-
-        static string Menu(PetRun run) => run.Type("move 1714 200", "click right", "wait 0.5");
 
         // Job 10: the live state by poll: Unhatched with the egg nudge, then Ready with the look, the unread
         // growth bubble in the site's locale naming its provider, and the next poll 300 s on with a socket.
@@ -91,39 +57,39 @@ namespace Pip.Tests
         public void SocketEventsActOnThePet()
         {
             using var run = Linked();
-            Assert.Contains("[Pet] away: flying with you in the game", Push(run, "pet.state", "{state:'away'}", "wait 3"));
+            Assert.Contains("[Pet] away: flying with you in the game", run.Push("pet.state", "{state:'away'}", "wait 3"));
             Assert.DoesNotContain("model pip", run.Type());
-            var home = Push(run, "pet.state", "{state:'back'}", "wait 3");
+            var home = run.Push("pet.state", "{state:'back'}", "wait 3");
             Assert.Contains("[Pet] home", home);
             Assert.Contains("model pip shown True", home);
 
-            var score = Push(run, "pet.react", "{emotion:'happy',points:5,scene:'sky',rarity:'epic'}", "wait 0.3");
+            var score = run.Push("pet.react", "{emotion:'happy',points:5,scene:'sky',rarity:'epic'}", "wait 0.3");
             Assert.Contains("clip loop", score);
             Assert.Contains("texture star", score);
             Assert.Contains("label +1 / +5 points", score);
-            var legend = Push(run, "pet.react", "{emotion:'happy',points:0,legend:true}", "wait 0.3");
+            var legend = run.Push("pet.react", "{emotion:'happy',points:0,legend:true}", "wait 0.3");
             Assert.Contains("texture trophy", legend);
             Assert.Matches(@"label \+1\r?\n", legend);
             run.Type("wait 2");
-            Assert.Contains("texture 64x64 #FF5C8A", Push(run, "pet.react", "{emotion:'love'}", "wait 0.3"));
+            Assert.Contains("texture 64x64 #FF5C8A", run.Push("pet.react", "{emotion:'love'}", "wait 0.3"));
             run.Type("wait 2");
-            Assert.Contains("clip happy", Push(run, "pet.react", "{emotion:'happy'}", "wait 0.1"));
+            Assert.Contains("clip happy", run.Push("pet.react", "{emotion:'happy'}", "wait 0.1"));
 
-            var badge = Push(run, "pet.flight", "{flying:true}", "wait 2");
+            var badge = run.Push("pet.flight", "{flying:true}", "wait 2");
             Assert.Contains("texture plane", badge);
             Assert.Contains("texture eye", badge);
-            Assert.DoesNotContain("texture eye", Push(run, "pet.flight", "{flying:false}", "wait 0.1"));
+            Assert.DoesNotContain("texture eye", run.Push("pet.flight", "{flying:false}", "wait 0.1"));
 
-            Assert.Contains("button Hi there", Push(run, "pet.say", "{text:'Hi there',link:'https://evil.example/x'}", "wait 0.1"));
+            Assert.Contains("button Hi there", run.Push("pet.say", "{text:'Hi there',link:'https://evil.example/x'}", "wait 0.1"));
             var click = run.Type("button Hi there");
             Assert.Contains("[OpenURL] https://pets.example\n", click.Replace("\r", ""));
             Assert.DoesNotContain("evil", click);
 
             foreach (var name in new[] { "pet.look", "pet.revoked", "pet:error" })
             {
-                int before = Polls(run);
-                Push(run, name, null, "wait 0.1");
-                Assert.Equal(before + 1, Polls(run));
+                int before = run.Requests("GET /api/pet/me");
+                run.Push(name, null, "wait 0.1");
+                Assert.Equal(before + 1, run.Requests("GET /api/pet/me"));
             }
         }
 
@@ -139,16 +105,16 @@ namespace Pip.Tests
             Assert.Contains("[OpenURL] https://pets.example/my/pet", run.Type("button Download the new version"));
 
             run.Server.SetAccount(JObject.Parse("{minBuild:'2026-11-11'}"));
-            Assert.Contains("model pip shown True", Push(run, "pet.look", null, "wait 0.1"));
+            Assert.Contains("model pip shown True", run.Push("pet.look", null, "wait 0.1"));
             Assert.Contains("[Pet] state Unavailable", run.Output);
             run.Server.SetAccount(JObject.Parse("{pipNull:null}"));
-            Assert.Contains("[Pet] state Unhatched", Push(run, "pet.look", null, "wait 0.1"));
+            Assert.Contains("[Pet] state Unhatched", run.Push("pet.look", null, "wait 0.1"));
             run.Server.SetAccount(JObject.Parse("{hatched:true}"));
-            Assert.Contains("[Pet] state Ready", Push(run, "pet.look", null, "wait 0.1"));
+            Assert.Contains("[Pet] state Ready", run.Push("pet.look", null, "wait 0.1"));
 
             run.Server.Fail("/api/pet/me", 401, 1);
-            Assert.Contains("[Pet] state Unlinked", Push(run, "pet.look", null, "wait 0.1"));
-            Assert.Contains("button Link to Sellalor…", Menu(run));
+            Assert.Contains("[Pet] state Unlinked", run.Push("pet.look", null, "wait 0.1"));
+            Assert.Contains("button Link to Sellalor…", run.Menu());
             run.Quit();
             run.Start();
             Assert.Contains("[Pet] state Unlinked", run.Type("wait 1"));
@@ -183,25 +149,25 @@ namespace Pip.Tests
         public void LegacyNamesUntilHello()
         {
             using var run = Linked(hello: false);
-            Assert.DoesNotContain("button Hi", Push(run, "pet.say", "{text:'Hi'}", "wait 0.1"));
-            Assert.Contains("[Pet] away", Push(run, "pip:state", "{state:'away'}", "wait 3"));
-            Assert.Contains("[Pet] home", Push(run, "pip:state", "{state:'back'}", "wait 3"));
-            Assert.Contains("button Something new on Sellalor!", Push(run, "notify:new", null, "wait 0.1"));
-            Assert.Contains("clip happy", Push(run, "pip:catch", null, "wait 0.1"));
+            Assert.DoesNotContain("button Hi", run.Push("pet.say", "{text:'Hi'}", "wait 0.1"));
+            Assert.Contains("[Pet] away", run.Push("pip:state", "{state:'away'}", "wait 3"));
+            Assert.Contains("[Pet] home", run.Push("pip:state", "{state:'back'}", "wait 3"));
+            Assert.Contains("button Something new on Sellalor!", run.Push("notify:new", null, "wait 0.1"));
+            Assert.Contains("clip happy", run.Push("pip:catch", null, "wait 0.1"));
             foreach (var name in new[] { "pip:look", "pet:revoked", "pet:error" })
             {
-                int before = Polls(run);
-                Push(run, name, null, "wait 0.1");
-                Assert.Equal(before + 1, Polls(run));
+                int before = run.Requests("GET /api/pet/me");
+                run.Push(name, null, "wait 0.1");
+                Assert.Equal(before + 1, run.Requests("GET /api/pet/me"));
             }
 
             run.Quit();
             run.Server.Hello = true;
             run.Start();
-            Until(run, "hello: protocol 1");
-            Assert.DoesNotContain("button Something new", Push(run, "notify:new", null, "wait 0.1"));
-            Assert.DoesNotContain("clip happy", Push(run, "pip:catch", null, "wait 0.1"));
-            Assert.DoesNotContain("[Pet] away", Push(run, "pip:state", "{state:'away'}", "wait 3"));
+            run.Until("hello: protocol 1");
+            Assert.DoesNotContain("button Something new", run.Push("notify:new", null, "wait 0.1"));
+            Assert.DoesNotContain("clip happy", run.Push("pip:catch", null, "wait 0.1"));
+            Assert.DoesNotContain("[Pet] away", run.Push("pip:state", "{state:'away'}", "wait 3"));
         }
 
         // pet.say: text cut at 120, ttl held to 3..30 s, only the site's own https links followed.
@@ -209,17 +175,17 @@ namespace Pip.Tests
         public void SayCutsTextClampsTtlAndKeepsLinksOnTheSite()
         {
             using var run = Linked();
-            var cut = Push(run, "pet.say", "{text:'" + new string('x', 121) + "',ttl:60}", "wait 28");
+            var cut = run.Push("pet.say", "{text:'" + new string('x', 121) + "',ttl:60}", "wait 28");
             Assert.Contains("button " + new string('x', 119) + "…\n", cut.Replace("\r", ""));
             Assert.DoesNotContain("button x", run.Type("wait 2.5"));
 
-            Assert.Contains("button Short", Push(run, "pet.say", "{text:'Short',ttl:1,link:'https://pets.example.evil.test/x'}", "wait 2.5"));
+            Assert.Contains("button Short", run.Push("pet.say", "{text:'Short',ttl:1,link:'https://pets.example.evil.test/x'}", "wait 2.5"));
             Assert.Contains("[OpenURL] https://pets.example\n", run.Type("button Short").Replace("\r", ""));
-            Push(run, "pet.say", "{text:'Plain',link:'http://pets.example/x'}", "wait 0.1");
+            run.Push("pet.say", "{text:'Plain',link:'http://pets.example/x'}", "wait 0.1");
             Assert.Contains("[OpenURL] https://pets.example\n", run.Type("button Plain").Replace("\r", ""));
 
             var full = new string('y', 120);
-            Assert.Contains("button " + full + "\n", Push(run, "pet.say", "{text:'" + full + "',link:'https://shop.pets.example/p'}", "wait 0.1").Replace("\r", ""));
+            Assert.Contains("button " + full + "\n", run.Push("pet.say", "{text:'" + full + "',link:'https://shop.pets.example/p'}", "wait 0.1").Replace("\r", ""));
             Assert.Contains("[OpenURL] https://shop.pets.example/p", run.Type("button yyy"));
         }
 
@@ -236,7 +202,7 @@ namespace Pip.Tests
             Assert.Contains("look Body #FF0000", a);
 
             run.Server.SetAccount(JObject.Parse("{look:{key:'b',scale:2,gearHidden:['^Visor']}}"));
-            var b = Push(run, "pet.look", null, "wait 0.1");
+            var b = run.Push("pet.look", null, "wait 0.1");
             Assert.Contains("[Pet] look applied: b", b);
             Assert.Contains("scale 2\n", b.Replace("\r", ""));
             Assert.Contains("Jetpack", b);
@@ -244,7 +210,7 @@ namespace Pip.Tests
             Assert.Contains("look Body #F2CC4C", b);
 
             run.Server.SetAccount(JObject.Parse("{hatched:false}"));
-            var egg = Push(run, "pet.look", null, "wait 0.1");
+            var egg = run.Push("pet.look", null, "wait 0.1");
             Assert.Contains("scale 0.85", egg);
             Assert.Contains("parts Body, Head\n", egg.Replace("\r", ""));
         }
@@ -254,11 +220,11 @@ namespace Pip.Tests
         public void LocaleSwitchesTheTexts()
         {
             using var run = Linked("{locale:'de'}");
-            Assert.Contains("button Sellalor öffnen", Menu(run));
+            Assert.Contains("button Sellalor öffnen", run.Menu());
             run.Server.SetAccount(JObject.Parse("{locale:null}"));
-            Assert.Contains("button Sellalor öffnen", Push(run, "pet.look", null, "wait 0.1"));
+            Assert.Contains("button Sellalor öffnen", run.Push("pet.look", null, "wait 0.1"));
             run.Server.SetAccount(JObject.Parse("{locale:'xx'}"));
-            Assert.Contains("button Open Sellalor", Push(run, "pet.look", null, "wait 0.1"));
+            Assert.Contains("button Open Sellalor", run.Push("pet.look", null, "wait 0.1"));
         }
     }
 }

@@ -11,10 +11,6 @@ namespace Pip.Tests
 {
     public class MenuTests
     {
-        // A right-click on pip's body opens the menu; the pause lets the opening click pass.
-        static string Menu(PetRun run, params string[] then) =>
-            run.Type(new[] { "move 1714 200", "click right", "wait 0.4" }.Concat(then).ToArray());
-
         // Sets a remembered pref (section "strings" or "ints") before a start.
         static void Remember(PetRun run, string section, string key, JToken value)
         {
@@ -25,27 +21,12 @@ namespace Pip.Tests
             File.WriteAllText(file, prefs.ToString());
         }
 
-        // Runs frames until the output shows text: socket events come in real time.
-        static string Until(PetRun run, string text, string seen = "")
-        {
-            for (var i = 0; i < 300 && !seen.Contains(text); i++) seen += run.Type("wait 0.1");
-            return seen;
-        }
-
-        // Links the pet through the menu and the site's page, and waits for its socket's hello.
-        static void Link(PetRun run)
-        {
-            Menu(run, "button Link to Sellalor", "wait 0.5");
-            Assert.True(run.Server.Confirm((string)run.Server.Received()["codes"]["pet"]));
-            Until(run, "[Pet] hello", run.Type("wait 3.5"));
-        }
-
         // The site says the texts; a hello after them marks when they have been handled.
         static string Say(PetRun run, params string[] texts)
         {
             foreach (var t in texts) run.Server.Push("pet.say", new JObject { ["text"] = t });
             run.Server.Push("pet.hello", new JObject { ["protocol"] = 1 });
-            return Until(run, "[Pet] hello");
+            return run.Until("[Pet] hello");
         }
 
         // Job 7: the menu's rows, each run as a person picks it.
@@ -56,7 +37,7 @@ namespace Pip.Tests
             Remember(run, "strings", "sellalor.pet.character", "nox");
             run.Start();
             run.Type("wait 1.5");
-            var menu = Menu(run);
+            var menu = run.Menu();
             Assert.Contains("button Mode  ›", menu);
             Assert.Contains("button Pet  ›", menu);
             Assert.DoesNotContain("button Hide", menu);
@@ -65,13 +46,13 @@ namespace Pip.Tests
             Assert.Contains("button Pip", pets);
             Assert.Contains("button ● Nox", pets);
             Assert.Contains("model pip shown True", run.Type("button Pip", "wait 0.5"));
-            Assert.Contains("[OpenURL] https://pets.example", Menu(run, "button Open Sellalor"));
-            Menu(run, "button Send usage statistics");
-            Menu(run, "button Update automatically");
-            Menu(run, "button Start at login");
+            Assert.Contains("[OpenURL] https://pets.example", run.Menu("button Open Sellalor"));
+            run.Menu("button Send usage statistics");
+            run.Menu("button Update automatically");
+            run.Menu("button Start at login");
             Assert.True(File.Exists(Path.Combine(run.Data, "Library/LaunchAgents/com.sellalor.pip.plist")));
-            Menu(run, "button Mode", "button Keep the computer awake");
-            menu = Menu(run);
+            run.Menu("button Mode", "button Keep the computer awake");
+            menu = run.Menu();
             Assert.Contains("button Send usage statistics", menu);
             Assert.DoesNotContain("● Send usage", menu);
             Assert.Contains("button ● Update automatically", menu);
@@ -81,7 +62,7 @@ namespace Pip.Tests
             Assert.Contains("label About Pip", about);
             Assert.Contains("label Version 1.0.0", about);
             run.Type("button Close");
-            Assert.NotNull(Record.Exception(() => Menu(run, "button Quit")));
+            Assert.NotNull(Record.Exception(() => run.Menu("button Quit")));
             Assert.EndsWith("== button Quit", run.Output.TrimEnd());
         }
 
@@ -92,8 +73,8 @@ namespace Pip.Tests
             using var run = new PetRun();
             run.Start();
             run.Type("wait 1.5");
-            Link(run);
-            var asleep = Menu(run, "button Mode", "button Sleep", "wait 0.5");
+            run.Link();
+            var asleep = run.Menu("button Mode", "button Sleep", "wait 0.5");
             Assert.Contains("fps 10", asleep);
             Assert.Contains("clip sleep", asleep);
             Assert.Contains("clip sleep", run.Type("move 1500 500", "move 1714 120", "wait 1"));
@@ -101,11 +82,11 @@ namespace Pip.Tests
             Assert.Contains("fps 60", tapped);
             Assert.Contains("clip wave", tapped);
 
-            Menu(run, "button Mode", "button Focus", "wait 2");
+            run.Menu("button Mode", "button Focus", "wait 2");
             var focus = Say(run, "Hello from the site");
             Assert.DoesNotContain("Hello from the site", focus);
             Assert.DoesNotContain("clip wave", focus);
-            Assert.Contains("button Hello from the site", Menu(run, "button Mode", "button Active"));
+            Assert.Contains("button Hello from the site", run.Menu("button Mode", "button Active"));
             run.Quit();
 
             Remember(run, "strings", "sellalor.pet.mode", "Hidden");
@@ -142,7 +123,7 @@ namespace Pip.Tests
             using var run = new PetRun();
             run.Start();
             run.Type("wait 1.5");
-            Menu(run, "button Mode", "button Keep the computer awake", "move 100 100");
+            run.Menu("button Mode", "button Keep the computer awake", "move 100 100");
             Assert.DoesNotContain("texture 32x32", run.Type("wait 229"));
             var ring = run.Type("wait 6");
             Assert.Equal(31, ring.Split("texture 32x32 #FFFFFF").Length - 1);
@@ -153,7 +134,7 @@ namespace Pip.Tests
             Assert.DoesNotContain("Accessibility", nudged);
             Assert.Contains("fps 60", nudged);
 
-            Menu(run, "button Mode", "button Keep the computer awake", "move 100 100");
+            run.Menu("button Mode", "button Keep the computer awake", "move 100 100");
             Assert.DoesNotContain("texture 32x32", run.Type("wait 235"));
             Assert.Contains("fps 10", run.Type("wait 15"));
         }
@@ -168,17 +149,17 @@ namespace Pip.Tests
             run.Server.SetHub("ann@example.com", true, "hub-pet-token");
             run.Start();
             run.Type("wait 1.5");
-            var unlinked = Menu(run);
+            var unlinked = run.Menu();
             Assert.Contains("button Link to Sellalor…", unlinked);
             Assert.DoesNotContain("Stay on the desktop", unlinked);
             Assert.DoesNotContain("button Pet", unlinked);
             Assert.DoesNotContain("Update to", unlinked);
             run.Type("button Sign in to the hub…", "wait 0.5");
             var code = (string)run.Server.Received()["codes"]["hub"];
-            Assert.Contains("button Hub sign-in code: " + code, Menu(run));
+            Assert.Contains("button Hub sign-in code: " + code, run.Menu());
             run.Server.Confirm(code);
             run.Type("button Hub sign-in code", "wait 3.5");
-            var linked = Menu(run, "wait 30");
+            var linked = run.Menu("wait 30");
             Assert.Contains("button Signed in as ann@example.com (disabled)", linked);
             Assert.Contains("button Sign out of the hub", linked);
             Assert.Contains("button Pet  ›", linked);
@@ -194,13 +175,13 @@ namespace Pip.Tests
             using var run = new PetRun();
             run.Start();
             run.Type("wait 1.5");
-            Menu(run, "button Mode", "button Sleep");
+            run.Menu("button Mode", "button Sleep");
             run.Quit();
             run.Start();
             var again = run.Type("wait 3");
             Assert.Contains("fps 10", again);
             Assert.Contains("clip sleep", again);
-            Assert.Contains("button ● Sleep", Menu(run, "button Mode"));
+            Assert.Contains("button ● Sleep", run.Menu("button Mode"));
         }
 
         // Rule: Strings fall back to English for a key a locale lacks, and to the key itself; the server's
@@ -227,14 +208,14 @@ namespace Pip.Tests
         {
             using var run = new PetRun();
             run.Start();
-            Menu(run, "button Mode", "button Calm");
+            run.Menu("button Mode", "button Calm");
             Assert.DoesNotContain("Link me", run.Type("wait 12"));
-            Assert.Contains("button Link me to Sellalor? Click me.", Menu(run, "button Mode", "button Active", "wait 0.1"));
+            Assert.Contains("button Link me to Sellalor? Click me.", run.Menu("button Mode", "button Active", "wait 0.1"));
             run.Type("wait 12");
-            Link(run);
-            Menu(run, "button Mode", "button Focus");
+            run.Link();
+            run.Menu("button Mode", "button Focus");
             Assert.DoesNotContain("button Two", Say(run, "One", "Two"));
-            var after = Menu(run, "button Mode", "button Active");
+            var after = run.Menu("button Mode", "button Active");
             Assert.Contains("button 2 new things on Sellalor!", after);
             Assert.Contains("[OpenURL] https://pets.example", run.Type("button 2 new things"));
         }
@@ -248,14 +229,14 @@ namespace Pip.Tests
             Remember(run, "ints", "sellalor.pet.nosleepKeys", 1);
             run.Start();
             run.Type("wait 1.5");
-            Assert.Contains("button ● Keep the computer awake", Menu(run, "button Mode"));
+            Assert.Contains("button ● Keep the computer awake", run.Menu("button Mode"));
             run.Type("button Keep the computer awake");
-            Assert.Contains("button Keep the computer awake", Menu(run, "button Mode"));
+            Assert.Contains("button Keep the computer awake", run.Menu("button Mode"));
             var plist = Path.Combine(run.Data, "Library/LaunchAgents/com.sellalor.pip.plist");
-            Menu(run, "button Start at login");
+            run.Menu("button Start at login");
             Assert.True(File.Exists(plist));
-            Menu(run, "button Start at login");
-            Link(run);
+            run.Menu("button Start at login");
+            run.Link();
             Assert.False(File.Exists(plist));
         }
     }

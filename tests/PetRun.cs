@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using PipServer;
 using Xunit;
 
@@ -83,6 +85,59 @@ namespace Pip.Tests
             }
             throw new Xunit.Sdk.XunitException("no /" + pattern + "/ in:\n" + Output);
         }
+
+        // Right-clicks pip's body to open the menu (the pause lets the opening click pass), then types the lines.
+        public string Menu(params string[] then) =>
+            Type(new[] { "move 1714 200", "click right", "wait 0.5" }.Concat(then).ToArray());
+
+        // Runs the clock in small steps, with a short real pause each (events come in real time), until done holds; at most 100.
+        public string Until(Func<string, bool> done, string step = "wait 0.2", string seen = "")
+        {
+            for (int i = 0; i < 100 && !done(seen); i++)
+            {
+                Thread.Sleep(100);
+                seen += Type(step);
+            }
+            return seen;
+        }
+
+        // Runs the clock until the text shows up.
+        public string Until(string text)
+        {
+            var seen = Until(o => o.Contains(text));
+            Assert.Contains(text, seen);
+            return seen;
+        }
+
+        // Links through the menu row, confirmed on the site, and waits for the socket (and its hello when the server says one).
+        public string Link()
+        {
+            Menu("button Link to Sellalor…", "wait 0.2");
+            Assert.True(Server.Confirm((string)Server.Received()["codes"]["pet"]));
+            var hello = Server.Hello;
+            Func<string, bool> up = o => o.Contains("[Pet] linked") && (int)Server.Received()["sockets"] > 0 && (!hello || o.Contains("hello: protocol 1"));
+            var seen = Until(up, seen: Type("wait 4"));
+            Assert.True(up(seen), "not linked with a socket:\n" + seen);
+            return seen;
+        }
+
+        // The server pushes a socket event (data as JSON) once the pet's socket is open; then the lines are typed.
+        public string Push(string name, string data, params string[] then)
+        {
+            var json = data == null ? null : JToken.Parse(data);
+            int got = 0;
+            for (int i = 0; i < 50 && (got = Server.Push(name, json)) == 0; i++)
+            {
+                Thread.Sleep(100);
+                Type("wait 0.2");
+            }
+            Assert.Equal(1, got);
+            Thread.Sleep(400);
+            return Type(then);
+        }
+
+        // How many requests ("GET /api/pet/me") the server has had.
+        public int Requests(string request) => Server.Received()["requests"].Count(r => (string)r == request);
 
         // Quits as a person would, and waits for the player to end.
         public string Quit()

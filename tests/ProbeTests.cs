@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -48,7 +47,6 @@ namespace Pip.Tests
     public class UsageTests
     {
         static JArray Reports(PetRun run) => (JArray)run.Server.Received()["usage"];
-        static int Posts(PetRun run) => run.Server.Received()["requests"].Count(r => (string)r == "POST /api/pet/usage");
 
         // Job 17: an hourly report with taps and awake minutes; one that fails is kept and sent on the next
         // start; switching reports off forgets what was counted.
@@ -59,9 +57,9 @@ namespace Pip.Tests
             run.Start("-sleepAfter 4000");
             run.Server.Fail("/api/pet/usage", 500, 1);
             run.Type("wait 1", "move 1714 120", "click left", "wait 3580");
-            Assert.Equal(0, Posts(run));
+            Assert.Equal(0, run.Requests("POST /api/pet/usage"));
             run.Type("wait 20");
-            Assert.Equal(1, Posts(run));
+            Assert.Equal(1, run.Requests("POST /api/pet/usage"));
             Assert.Empty(Reports(run));
             run.Quit();
 
@@ -72,7 +70,7 @@ namespace Pip.Tests
 
             run.Type("move 1714 120", "click left", "wait 1");
             foreach (var _ in "ab")
-                run.Type("move 1714 200", "click right", "wait 0.5", "button Send usage statistics", "wait 0.5");
+                run.Menu("button Send usage statistics", "wait 0.5");
             run.Quit();
             run.Start();
             run.Type("wait 1");
@@ -87,7 +85,7 @@ namespace Pip.Tests
             using var run = new PetRun();
             run.Start("-sleepAfter 45");
             run.Type("wait 3610");
-            Assert.Equal(0, Posts(run));
+            Assert.Equal(0, run.Requests("POST /api/pet/usage"));
 
             run.Server.Fail("/api/pet/usage", 400, 1);
             var refused = run.Type("move 500 500", "wait 40", "move 600 600", "wait 3560");
@@ -95,7 +93,7 @@ namespace Pip.Tests
 
             run.Server.Fail("/api/pet/usage", 0, 1);
             run.Type("move 1714 120", "click left", "wait 3600");
-            Assert.Equal(2, Posts(run));
+            Assert.Equal(2, run.Requests("POST /api/pet/usage"));
             Assert.Empty(Reports(run));
             run.Quit();
 
