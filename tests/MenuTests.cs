@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using DordaRia.Desktop;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -189,16 +187,21 @@ namespace Pip.Tests
         [Fact]
         public void StringsFallBack()
         {
+            // A table of its own in which German lacks one key; nothing else in this process reads Strings.
+            var folder = Path.Combine(Path.GetTempPath(), "pip-strings-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "petdesk-strings.json"), @"{""entries"": [
+                {""key"": ""petdesk.quit"", ""values"": {""en"": ""Quit"", ""de"": ""Beenden""}},
+                {""key"": ""petdesk.menu.mode"", ""values"": {""en"": ""Mode""}}]}");
+            Environment.SetEnvironmentVariable("PIP_RESOURCES", folder);
             var system = Strings.Locale;
             Strings.SetServerLocale("de");
             Assert.Equal("Beenden", Strings.T("quit"));
-            var table = (Dictionary<string, Dictionary<string, string>>)typeof(Strings)
-                .GetField("_table", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            table["de"].Remove("menu.mode");
             Assert.Equal("Mode", Strings.T("menu.mode"));
             Assert.Equal("no.such.key", Strings.T("no.such.key"));
             Strings.SetServerLocale("fr");
             Assert.Equal(system, Strings.Locale);
+            Environment.SetEnvironmentVariable("PIP_RESOURCES", null);
         }
 
         // Rule: nudges wait while a mode other than Active is on and come once it is back; Focus holds
