@@ -58,8 +58,8 @@ namespace DordaRia
         private Animation _anim;
         private Transform _head;
         private Renderer[] _renderers;
-        // The rotation the head had before the lean was added, and the one the
-        // lean left on it, so the lean is not stacked frame after frame.
+        // The local rotation the head had before the lean was added, and the one
+        // the lean left on it, so the lean is not stacked frame after frame.
         private Quaternion _headBase;
         private Quaternion _headSet;
         private bool _headTouched;
@@ -1150,12 +1150,13 @@ namespace DordaRia
             _headOffset = Quaternion.Slerp(_headOffset,
                 look, 1f - Mathf.Exp(-8f * Time.deltaTime));
             // If nothing else moved the bone since last frame, start from the
-            // rotation it had before the lean, so the lean is not stacked.
-            var fromRest = _headTouched && _head.rotation == _headSet ? _headBase : _head.rotation;
+            // local rotation it had before the lean, so the lean is not stacked.
+            var fromRest = _headTouched && _head.localRotation == _headSet ? _headBase : _head.localRotation;
             _headBase = fromRest;
-            _headSet = _headOffset * fromRest;
+            _head.localRotation = fromRest;
+            _head.rotation = _headOffset * _head.rotation;
+            _headSet = _head.localRotation;
             _headTouched = true;
-            _head.rotation = _headSet;
         }
 
         /// <summary>Cursor position relative to the window, scaled to screen

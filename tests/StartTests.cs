@@ -122,7 +122,8 @@ namespace Pip.Tests
             Assert.Matches(@"fps 60\s+model pip shown True clip happy", run.Type("move 1000 500"));
         }
 
-        // Job 6: the head leans towards the cursor; a right click on the pet opens the menu.
+        // Job 6: the head leans towards the cursor, and back to rest after the body rocks; a right click
+        // on the pet opens the menu.
         [Fact]
         public void HeadFollowsTheCursorAndRightClickOpensTheMenu()
         {
@@ -132,6 +133,14 @@ namespace Pip.Tests
             var right = run.Type("move 1910 200", "wait 1");
             Assert.Contains("turned Head", left);
             Assert.True(Box(left)[0] < Box(right)[0] - 4, "the head turns to the cursor's side");
+            // After a head tap's wiggle the turn is not stacked: the head stays under the cursor, so a
+            // second tap on the same spot is taken again.
+            var rest = Box(run.Type("move 1714 260", "wait 1"));
+            run.Type("click left", "wait 3");
+            var again = run.Type("click left", "wait 0.2");
+            Assert.Contains("clip wave", again);
+            Assert.Equal(1, Count(again, Heart));
+            Assert.InRange(Box(run.Type("wait 3"))[2], rest[2] - 3, rest[2] + 3);
             var menu = run.Type("move 1714 200", "click right", "wait 0.5");
             Assert.Contains("button Mode", menu);
             Assert.Contains("button Quit", menu);
