@@ -215,11 +215,15 @@ namespace Pip.Tests
             Assert.Contains("parts Body, Head\n", egg.Replace("\r", ""));
         }
 
-        // Strings: the site's locale switches the texts; a reply without one keeps it; one the table lacks is English.
+        // Strings: the site's locale switches the texts, a failure's detail too; a reply without one keeps it; one
+        // the table lacks is English.
         [Fact]
         public void LocaleSwitchesTheTexts()
         {
             using var run = Linked("{locale:'de'}");
+            run.Server.Fail("/api/pet/me", 503, 1);
+            Assert.Contains("button Ich habe die Verbindung zu Sellalor verloren: die Seite hat ein Problem (HTTP 503)",
+                run.Push("pet.look", null, "wait 0.1"));
             Assert.Contains("button Sellalor öffnen", run.Menu());
             run.Server.SetAccount(JObject.Parse("{locale:null}"));
             Assert.Contains("button Sellalor öffnen", run.Push("pet.look", null, "wait 0.1"));

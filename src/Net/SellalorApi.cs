@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using DordaRia.Desktop;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -66,13 +67,12 @@ namespace DordaRia.Net
         {
             switch (why)
             {
-                case "timeout": return "the site took too long to answer";
-                case "offline": return "no connection";
-                case "too large": return "the file is too large";
-                case null: case "": return "unknown error";
+                case "timeout": return Strings.T("err.timeout");
+                case "offline": return Strings.T("err.offline");
+                case "too large": return Strings.T("err.toolarge");
+                case null: case "": return Strings.T("err.unknown");
             }
-            if (why.StartsWith("HTTP 5", StringComparison.Ordinal)) return "the site has a problem (" + why + ")";
-            return "unexpected answer (" + why + ")";
+            return Strings.T(why.StartsWith("HTTP 5", StringComparison.Ordinal) ? "err.site" : "err.answer").Replace("{why}", why);
         }
 
         // True only for an absolute https URL on the site's own host or a subdomain of it.
