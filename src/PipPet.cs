@@ -255,7 +255,7 @@ namespace DordaRia
                     // fall back to idle when they end.
                     state.wrapMode = manifest.Loops.Contains(state.name) ? WrapMode.Loop : WrapMode.Once;
                 }
-                _anim.Play("idle");
+                _anim.Play(manifest.ClipFor(_anim, "idle") ?? "idle");
             }
             if (_head == null)
             {
@@ -267,9 +267,10 @@ namespace DordaRia
                 var bounds = WorldBounds();
                 var collider = model.AddComponent<BoxCollider>();
                 // The collider is sized from world bounds, so it fits only while the model keeps
-                // the transform it had at this point.
+                // the transform it had at this point. Its size is local, so the world size is
+                // divided by the model's uniform scale.
                 collider.center = model.transform.InverseTransformPoint(bounds.center);
-                collider.size = bounds.size;
+                collider.size = bounds.size / model.transform.lossyScale.x;
             }
             Debug.Log($"[P0] model loaded: {manifest.Id} renderers={_renderers.Length}" +
                 $" clips={(_anim != null ? _anim.GetClipCount() : 0)} stage={stage}");
@@ -728,6 +729,11 @@ namespace DordaRia
                     yield return null;
                     continue;
                 }
+                if (pounceUntil > 0f && _model != null)
+                {
+                    pounceUntil = 0f;
+                    PlayAction("walk", loop: true);
+                }
                 // Under the cursor and the cursor low enough: pounce on it.
                 if (Mathf.Abs(gap) < 70f && cursor.y - floor < CursorNearPx + winSize.y * 0.5f)
                 {
@@ -736,10 +742,6 @@ namespace DordaRia
                     // Without a clip, or without an Animation, the pounce holds for 0.8 s.
                     pounceUntil = now + (clip != null && _anim != null ? _anim[clip].length : 0.8f);
                     yield return null;
-                    if (_model != null)
-                    {
-                        PlayAction("walk", loop: true);
-                    }
                     continue;
                 }
 
@@ -905,7 +907,7 @@ namespace DordaRia
             _travel = null;
             if (!_sleeping && _anim != null)
             {
-                _anim.CrossFade("idle", 0.2f);
+                _anim.CrossFade(CharacterManifest.Current.ClipFor(_anim, "idle") ?? "idle", 0.2f);
             }
             var done = _travelDone;
             _travelDone = null;
@@ -1095,7 +1097,7 @@ namespace DordaRia
             if (_anim != null && !_sleeping && _flight == null && _travel == null
                 && !_anim.isPlaying)
             {
-                _anim.CrossFade("idle", 0.2f);
+                _anim.CrossFade(CharacterManifest.Current.ClipFor(_anim, "idle") ?? "idle", 0.2f);
             }
         }
 

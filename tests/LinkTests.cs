@@ -243,5 +243,24 @@ namespace Pip.Tests
             Assert.DoesNotContain("taken from the GarlaNix account", linked);
             Assert.Equal(own, Stored(run, "pet-token"));
         }
+
+        // Rule: where there is no keychain (a Windows player), both tokens are kept and used on the next start.
+        [Fact]
+        public void TokensKeptWithoutAKeychain()
+        {
+            using var run = new PetRun();
+            run.Env["PIP_PLATFORM"] = "WindowsPlayer";
+            File.WriteAllText(Path.Combine(run.Data, "no-keychain"), "");   // a keychain path that can't be made
+            run.Env["PIP_KEYCHAIN"] = Path.Combine(run.Data, "no-keychain", "keychain");
+            run.Server.SetHub("me@example.com", false, "pet_from_hub");
+            run.Start();
+            run.Menu("button Sign in to the hub…", "wait 0.1");
+            run.Server.Confirm((string)run.Server.Received()["codes"]["hub"]);
+            run.Until("[Pet] state Ready");
+            run.Quit();
+            run.Start();
+            Assert.Contains("[Pet] state Ready", run.Until("[Pet] state Ready"));
+            Assert.Contains("button Signed in as me@example.com (disabled)", run.Menu());
+        }
     }
 }

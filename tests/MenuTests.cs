@@ -41,6 +41,7 @@ namespace Pip.Tests
             Assert.DoesNotContain("button Hide", menu);
             Assert.Contains("button ● Send usage statistics", menu);
             var pets = run.Type("button Pet");
+            Assert.DoesNotContain("Error:", pets);   // a branch opens without upsetting the layout
             Assert.Contains("button Pip", pets);
             Assert.Contains("button ● Nox", pets);
             Assert.Contains("model pip shown True", run.Type("button Pip", "wait 0.5"));

@@ -18,6 +18,7 @@ namespace Pip.Tests
         static readonly string Root = FindRoot();
         public readonly string Data = Path.Combine(Path.GetTempPath(), "pip-test-" + Guid.NewGuid().ToString("N"));
         public readonly StandInServer Server;
+        public readonly System.Collections.Generic.Dictionary<string, string> Env = new();   // more settings for the player
         readonly StringBuilder _out = new StringBuilder();
         Process _player;
         int _seen;
@@ -47,6 +48,7 @@ namespace Pip.Tests
             psi.Environment["LANG"] = "en_US.UTF-8";
             psi.Environment["HOME"] = Data;
             if (monitors != null) psi.Environment["PIP_MONITORS"] = monitors;
+            foreach (var setting in Env) psi.Environment[setting.Key] = setting.Value;
             _player = new Process { StartInfo = psi };
             _player.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
             _player.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine("stderr: " + e.Data); };

@@ -111,10 +111,13 @@ namespace DordaRia.Desktop
             {
                 foreach (var pattern in parts)
                 {
-                    // Entries that are not strings are skipped; a string that is not a valid regex
-                    // throws here and aborts the rest of the look.
+                    // Entries that are not strings, or not valid patterns, are skipped, so the rest
+                    // of the look still applies.
                     if (pattern.Type == JTokenType.String)
-                        hidden.Add(new Regex((string)pattern));
+                    {
+                        try { hidden.Add(new Regex((string)pattern)); }
+                        catch (System.ArgumentException) { }
+                    }
                 }
             }
             if (hidden.Count > 0)
@@ -179,17 +182,21 @@ namespace DordaRia.Desktop
             {
                 // The colour is converted to linear and scaled, so a factor above 1 gives HDR
                 // emission, e.g. #808080 at 2 is about 0.43 per channel.
-                var factor = m["emissiveFactor"] != null ? (float)m["emissiveFactor"] : 1f;
+                var factor = IsNumber(m["emissiveFactor"]) ? (float)m["emissiveFactor"] : 1f;
                 var hdr = (Color)e.linear * factor;
                 mat.SetColor(EmissiveFactor, new Color(hdr.r, hdr.g, hdr.b, 1f));
                 mat.EnableKeyword(EmissiveKeyword);
             }
 
-            if (m["metalness"] != null && mat.HasProperty(Metallic))
+            if (IsNumber(m["metalness"]) && mat.HasProperty(Metallic))
                 mat.SetFloat(Metallic, (float)m["metalness"]);
-            if (m["roughness"] != null && mat.HasProperty(Roughness))
+            if (IsNumber(m["roughness"]) && mat.HasProperty(Roughness))
                 mat.SetFloat(Roughness, (float)m["roughness"]);
         }
+
+        // Factors that are not numbers (a string, a null) are left out like absent ones.
+        private static bool IsNumber(JToken t) =>
+            t != null && (t.Type == JTokenType.Float || t.Type == JTokenType.Integer);
 
         private static bool TryColor(JToken t, out Color c)
         {

@@ -690,6 +690,8 @@ namespace DordaRia.Desktop
 
             GUILayout.BeginArea(new Rect(left, top, width, height), _card);
             if (scroll) _menuScroll = GUILayout.BeginScrollView(_menuScroll);
+            // The back row follows the branch laid out for this event, not one a row click opens.
+            bool inSub = _sub != null;
             foreach (MenuRow row in rows)
             {
                 if (row.Separator) { GUILayout.Space(6f); continue; }
@@ -706,7 +708,7 @@ namespace DordaRia.Desktop
                 // next one or the back button.
                 GUI.enabled = true;
             }
-            if (_sub != null && GUILayout.Button(Strings.T("back"), _button)) { _sub = null; _menuScroll = Vector2.zero; }
+            if (inSub && GUILayout.Button(Strings.T("back"), _button)) { _sub = null; _menuScroll = Vector2.zero; }
             if (scroll) GUILayout.EndScrollView();
             GUILayout.EndArea();
         }

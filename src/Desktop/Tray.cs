@@ -144,13 +144,14 @@ namespace DordaRia.Desktop
             static IntPtr Str(string s)
             {
                 // The trailing NUL makes the UTF-8 buffer a C string for initWithUTF8String:.
-                // NSString copies the bytes, so the buffer is freed right after.
+                // NSString copies the bytes, so the buffer is freed right after; the string is
+                // autoreleased, as the menu and its items keep their own copies.
                 var bytes = Encoding.UTF8.GetBytes(s + "\0");
                 var p = Marshal.AllocHGlobal(bytes.Length);
                 try
                 {
                     Marshal.Copy(bytes, 0, p, bytes.Length);
-                    return Send(Send(Cls("NSString"), Sel("alloc")), Sel("initWithUTF8String:"), p);
+                    return Send(Send(Send(Cls("NSString"), Sel("alloc")), Sel("initWithUTF8String:"), p), Sel("autorelease"));
                 }
                 finally
                 {
@@ -253,7 +254,11 @@ namespace DordaRia.Desktop
                 // no longer resolve to rows.
                 _ids.Clear();
                 _ids.Add(null); // tag 0 maps to no row
-                Send(_item, Sel("setMenu:"), Menu(rows));
+                // The status item keeps the menu, and a menu its items, so the references made
+                // here are released and a replaced menu goes with its items.
+                var menu = Menu(rows);
+                Send(_item, Sel("setMenu:"), menu);
+                Send(menu, Sel("release"));
             }
 
             IntPtr Menu(List<MenuRow> rows)
@@ -285,9 +290,12 @@ namespace DordaRia.Desktop
                     }
                     else
                     {
-                        Send(item, Sel("setSubmenu:"), Menu(row.Children));
+                        var sub = Menu(row.Children);
+                        Send(item, Sel("setSubmenu:"), sub);
+                        Send(sub, Sel("release"));
                     }
                     Send(menu, Sel("addItem:"), item);
+                    Send(item, Sel("release"));
                 }
                 return menu;
             }

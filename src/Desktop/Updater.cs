@@ -224,6 +224,7 @@ namespace DordaRia.Desktop
             if (!p.HasExited)
             {
                 try { p.Kill(); } catch { }
+                p.Dispose();
                 // Codes -1 (could not start) and -2 (timeout) can never clash with a real exit
                 // code from bash.
                 done(-2, "timeout");
@@ -233,7 +234,9 @@ namespace DordaRia.Desktop
             p.WaitForExit();
             string text;
             lock (output) text = output.ToString();
-            done(p.ExitCode, text);
+            var code = p.ExitCode;
+            p.Dispose();
+            done(code, text);
         }
 
         // Detached, so it can carry on after this process is gone, and without
@@ -346,7 +349,9 @@ echo ""$NEW""
 APP={Sh(app)}; NEW={Sh(extracted)}; MNT={Sh(mount)}; DMG={Sh(dmg)}
 while kill -0 {mine} 2>/dev/null; do sleep 0.3; done
 rm -rf ""$APP.old""
-if mv ""$APP"" ""$APP.old"" && ditto ""$NEW"" ""$APP""; then
+if ! mv ""$APP"" ""$APP.old""; then
+  echo 'could not move the old app aside, leaving it as it is'
+elif ditto ""$NEW"" ""$APP""; then
   rm -rf ""$APP.old""; echo ""updated $APP""
 else
   echo 'swap failed, putting the old app back'; rm -rf ""$APP""; mv ""$APP.old"" ""$APP""

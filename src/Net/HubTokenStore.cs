@@ -18,6 +18,7 @@ namespace DordaRia.Net
     {
       try
       {
+        if (!TokenStore.Keychain) return TokenStore.LoadLocal(WinPath, EditorKey);
         var (code, output) = TokenStore.Run("/usr/bin/security",
           $"find-generic-password -a \"{Account}\" -s \"{Service}\" -w");
         // A nonzero exit or blank output both count as no token stored, returning null.
@@ -34,6 +35,7 @@ namespace DordaRia.Net
     {
       try
       {
+        if (!TokenStore.Keychain) return TokenStore.SaveLocal(WinPath, EditorKey, token);
         // -U updates an existing entry instead of failing when one is already there.
         return TokenStore.Run("/usr/bin/security",
           $"add-generic-password -U -a \"{Account}\" -s \"{Service}\" -w \"{Quote(token)}\"").code == 0;
@@ -56,8 +58,9 @@ namespace DordaRia.Net
     {
       try
       {
+        if (!TokenStore.Keychain) TokenStore.SaveLocal(WinPath, EditorKey, null);
         // The exit code is ignored, so clearing when nothing is stored is not treated as an error.
-        TokenStore.Run("/usr/bin/security",
+        else TokenStore.Run("/usr/bin/security",
           $"delete-generic-password -a \"{Account}\" -s \"{Service}\"");
       }
       catch (Exception e)

@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine: immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin,
 // GUIUtility, Event). Nothing is drawn: each OnGUI pass records what it would draw (EngineHost.GuiLog),
 // and a click queued by label (EngineHost.QueueClick) is delivered to the matching button or toggle.
-// GUILayout rects are approximate: items are stacked in rows inside their area.
+// GUILayout rects are approximate: items are stacked in rows inside their area. A click's pass
+// follows a layout pass, as in Unity, and asking GUILayout for more controls than it counted throws.
 using System;
 using System.Collections.Generic;
 
@@ -148,6 +149,7 @@ namespace UnityEngine
             _targetText = null;
             _targetNth = -1;
             Event.current = new Event();
+            GUILayout.Count(null);
             if (ClickLabel == null) return false;
             GuiItem target = null;
             foreach (var exact in new[] { true, false })
@@ -166,6 +168,19 @@ namespace UnityEngine
             }
             Event.current = new Event { type = EventType.MouseUp, button = 0 };
             return true;
+        }
+
+        // Unity lays out the same OnGUI calls before it sends an event; the event pass is then
+        // checked against the controls that layout pass counted in each area.
+        internal static void LayoutFirst(Action draw)
+        {
+            var e = Event.current;
+            Event.current = new Event { type = EventType.Layout };
+            draw();
+            GUILayout.Count(GUILayout.Counts);
+            _building = new List<GuiItem>();
+            Seen.Clear();
+            Event.current = e;
         }
 
         // The offered click is spent whether it landed or was swallowed with Event.Use().
@@ -246,6 +261,15 @@ namespace UnityEngine
         static readonly Stack<Frame> Boxes = new();
         internal static void Reset() => Boxes.Clear();
 
+        // Controls placed in each area of this pass, and those the layout pass before it counted.
+        static List<int> _counts = new(), _layout;
+        internal static List<int> Counts => _counts;
+        internal static void Count(List<int> layout)
+        {
+            _layout = layout;
+            _counts = new List<int>();
+        }
+
         static Frame Top => Boxes.Count > 0 ? Boxes.Peek() : null;
 
         static float Opt(GUILayoutOption[] options, char kind)
@@ -264,6 +288,9 @@ namespace UnityEngine
             if (w < 0f) w = box.horizontal ? size.x : box.width;
             var h = Opt(options, 'h');
             if (h < 0f) h = style.CalcHeight(new GUIContent(text), w);
+            var area = _counts.Count - 1;
+            if (area >= 0 && ++_counts[area] > (_layout != null && area < _layout.Count ? _layout[area] : int.MaxValue))
+                throw new ArgumentException($"Getting control {_counts[area] - 1}'s position in a group with only {_layout[area]} controls when doing {Event.current?.type}");
             return Advance(box, w, h);
         }
 
@@ -311,6 +338,7 @@ namespace UnityEngine
         public static void BeginArea(Rect r, GUIStyle style)
         {
             GUI.Record("area", r, null, style?.normal.background);
+            _counts.Add(0);
             var p = style?.padding ?? new RectOffset();
             Boxes.Clear();
             Push(new Rect(r.x + p.left, r.y + p.top, r.width - p.horizontal, r.height - p.vertical), false);

@@ -118,14 +118,8 @@ namespace UnityEngine
             for (var clicked = true; clicked;)
             {
                 clicked = GUI.BeginPass();
-                foreach (var mb in Scripts())
-                {
-                    if (mb.started && Runs(mb) && Find(mb.GetType(), "OnGUI") != null)
-                    {
-                        GUI.ResetState();
-                        Send(mb, "OnGUI");
-                    }
-                }
+                if (clicked) GUI.LayoutFirst(OnGui);
+                OnGui();
                 GUI.EndPass();
             }
             foreach (var co in Coroutines.ToArray())
@@ -135,6 +129,18 @@ namespace UnityEngine
             var due = Doomed.Where(d => d.at <= Time.time).ToList();
             Doomed.RemoveAll(d => d.at <= Time.time);
             foreach (var (obj, _) in due) DestroyNow(obj);
+        }
+
+        static void OnGui()
+        {
+            foreach (var mb in Scripts())
+            {
+                if (mb.started && Runs(mb) && Find(mb.GetType(), "OnGUI") != null)
+                {
+                    GUI.ResetState();
+                    Send(mb, "OnGUI");
+                }
+            }
         }
 
         public static void Shutdown()

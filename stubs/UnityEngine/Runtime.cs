@@ -128,6 +128,7 @@ namespace UnityEngine
         public static RuntimePlatform platform =>
             Enum.TryParse<RuntimePlatform>(Environment.GetEnvironmentVariable("PIP_PLATFORM"), true, out var p)
                 ? p : RuntimePlatform.OSXPlayer;
+        public static bool isEditor => platform is RuntimePlatform.OSXEditor or RuntimePlatform.WindowsEditor or RuntimePlatform.LinuxEditor;
 
         public static void Quit() => EngineHost.QuitRequested = true;
         public static void Quit(int exitCode) => Quit();
