@@ -144,9 +144,7 @@ namespace DordaRia.Desktop
 
             // A missing or non-numeric scale means 1, so the model returns to the size it had when
             // this instance was built.
-            var scale = look["scale"] != null && (look["scale"].Type == JTokenType.Float || look["scale"].Type == JTokenType.Integer)
-                ? (float)look["scale"]
-                : 1f;
+            var scale = IsNumber(look["scale"]) ? (float)look["scale"] : 1f;
             // Multiplied from the size captured at construction, not the current size, so scale 2
             // then 2 again stays at 2 and does not compound to 4.
             _root.localScale = _baseScale * scale;
@@ -194,7 +192,7 @@ namespace DordaRia.Desktop
                 mat.SetFloat(Roughness, (float)m["roughness"]);
         }
 
-        // Factors that are not numbers (a string, a null) are left out like absent ones.
+        // Values that are not numbers (a string, a null) are left out like absent ones.
         private static bool IsNumber(JToken t) =>
             t != null && (t.Type == JTokenType.Float || t.Type == JTokenType.Integer);
 

@@ -58,8 +58,8 @@ namespace DordaRia.Net
     {
       try
       {
-        if (!TokenStore.Keychain) TokenStore.SaveLocal(WinPath, EditorKey, null);
         // The exit code is ignored, so clearing when nothing is stored is not treated as an error.
+        if (!TokenStore.Keychain) TokenStore.SaveLocal(WinPath, EditorKey, null);
         else TokenStore.Run("/usr/bin/security",
           $"delete-generic-password -a \"{Account}\" -s \"{Service}\"");
       }
