@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace DordaRia.Desktop
 {
-    // Growing Pip (PIP-DESK-1). One rule for the live state: read it from the website.
+    // Growing Pip. One rule for the live state: read it from the website.
     // The desktop keeps nothing of its own, so it can never drift out of step with the site or the shelf.
     //
     // Two links run side by side while connected: the socket tells the pet the instant it happens here,
@@ -24,7 +24,7 @@ namespace DordaRia.Desktop
             Unavailable,    // the server reports no model/companion id
             Unhatched,      // no egg broken yet
             Ready,          // live Pip
-            Outdated        // signed-in build too old (PIP-DESK-1 M6); file only in the channel
+            Outdated        // signed-in build too old; file only in the channel
         }
 
         public Phase State { get; private set; } = Phase.Starting;
@@ -55,17 +55,17 @@ namespace DordaRia.Desktop
         public event Action<bool> FlightWatched;
         public bool Watching { get; private set; }
 
-        // Whether Pip stays visible while somebody flies (PIP-DESK-1 D25). Remembered on this machine and
+        // Whether Pip stays visible while somebody flies. Remembered on this machine and
         // told to the account, so the freshly linked friend is asked rather than hit by Pip for no reason.
         public bool Stay { get; private set; }
 
-        // ...and what the account said on top: jump, trot, lie down (PIP-DESK-1 D11)
+        // ...and what the account said on top: jump, trot, lie down
         public event Action<string> Reacted;
 
-        // a box to say something (PIP-DESK-1 D32): text, the site page behind it if there is one, and how long it stays
+        // a box to say something: text, the site page behind it if there is one, and how long it stays
         public event Action<string, string, float> Said;
 
-        // Renderer's hook: when a model arrives after a site change, files may also be stale (M4 cache-bust)
+        // Renderer's hook: when a model arrives after a site change, files may also be stale
         public event Action<JToken> ModelOffered;
 
         const float PollSecondsAlone = 60f;
@@ -85,9 +85,9 @@ namespace DordaRia.Desktop
 
         PetSocket _socket;
         bool _socketUp;
-        int _protocol;      // what the server understands: 0 none, 1 says it out loud (PIP-DESK-1 D24)
+        int _protocol;      // what the server understands: 0 none, 1 says it out loud
 
-        // --- degraded state for the balloon (PIP-DESK-1 D5) ---
+        // --- degraded state for the balloon ---
         // Set where each request fails, shown where the user is looking, not in a log nobody reads.
 
         // The text for the balloon over the pet about why linking failed; null means no complaint
@@ -139,7 +139,7 @@ namespace DordaRia.Desktop
             Set(Phase.Unlinked);
         }
 
-        // Sellalor's account already has the link token (PIP-DESK-1 D21): the GarlaNix cookie, which the
+        // Sellalor's account already has the link token: the GarlaNix cookie, which the
         // browser finds again during the link itself.
         public bool AdoptToken(string token)
         {
@@ -200,7 +200,6 @@ namespace DordaRia.Desktop
             else OnLegacy(name, payload);
         }
 
-        // PIP-DESK-1 §8.10
         void OnV1(string name, JToken payload)
         {
             switch (name)
@@ -272,7 +271,7 @@ namespace DordaRia.Desktop
             }
         }
 
-        // The pre-v1 stack (PIP-DESK-1 M5): names an hour of site work carries, kept so that day works.
+        // The pre-v1 stack: names an hour of site work carries, kept so that day works.
         void OnLegacy(string name, JToken payload)
         {
             switch (name)
@@ -281,7 +280,7 @@ namespace DordaRia.Desktop
                     AwayChanged?.Invoke((string)payload?["state"] == "away");
                     break;
 
-                // M6: a new message (unread grew on the site). The same consequence Pip has when the game
+                // A new message (unread grew on the site). The same consequence Pip has when the game
                 // pushes a message alert: the envelope arrives just after she landed with your coins.
                 case "notify:new":
                     Unread++;
@@ -296,9 +295,9 @@ namespace DordaRia.Desktop
             }
         }
 
-        // Link button (PIP-DESK-1 D1): one click asks for a code, opens the page, then polls until
+        // Link button: one click asks for a code, opens the page, then polls until
         // linked, expired or dismissed. Does not reach Ready by itself: the live state arrives after the
-        // switch, with an immediate refresh (D8).
+        // switch, with an immediate refresh.
         public void BeginLink()
         {
             // A second click while the code is shown does nothing, so the secret from the first
@@ -327,7 +326,7 @@ namespace DordaRia.Desktop
         {
             var body = new JObject { ["name"] = string.IsNullOrWhiteSpace(SystemInfo.deviceName) ? "Computer" : SystemInfo.deviceName };
 
-            // start can transiently fail on a cold-starting Vercel instance: the balloon offers to try again (PIP-DESK-1 D1)
+            // start can transiently fail on a cold-starting Vercel instance: the balloon offers to try again
             long status = 0;
             JObject res = null;
             yield return SellalorApi.Post("/api/pet/link/start", body, null, (s, j) => { status = s; res = j; });
@@ -359,7 +358,7 @@ namespace DordaRia.Desktop
             {
                 yield return new WaitForSecondsRealtime(LinkPollSeconds);
 
-                // a failed poll is waiting, not a broken link: the code can still be entered (PIP-DESK-1 D12)
+                // a failed poll is waiting, not a broken link: the code can still be entered
                 status = 0;
                 res = null;
                 yield return SellalorApi.Post("/api/pet/link/poll", new JObject { ["secret"] = _secret }, null,
@@ -385,7 +384,7 @@ namespace DordaRia.Desktop
                     if (!TokenStore.Save(_token)) Debug.LogWarning("[Pet] token kept in memory only");
                     LinkCode = null;
                     _secret = null;
-                    // one-time integration: once asked, then stays the user's choice (PIPDESK-20)
+                    // one-time integration: once asked, then stays the user's choice
                     if (Autostart.Supported && PlayerPrefs.GetInt("sellalor.pet.autostartChosen", 0) == 0)
                     {
                         Autostart.Set(true);
@@ -446,7 +445,7 @@ namespace DordaRia.Desktop
             if (_token != null) StartCoroutine(PollOnce());
         }
 
-        // PIP-DESK-1 D7. Runs once on start, then every 60s (300s with a socket). 401 forgets the link;
+        // Runs once on start, then every 60s (300s with a socket). 401 forgets the link;
         // non-200 after a Ready keeps the body and retries.
         IEnumerator PollOnce()
         {
@@ -473,7 +472,7 @@ namespace DordaRia.Desktop
                 // earlier states fall back to Offline.
                 if (State != Phase.Ready && State != Phase.Unhatched) Set(Phase.Offline);
 
-                // The balloon can say the connection is lost, once (PIP-DESK-1 D5). Quiet before the first
+                // The balloon can say the connection is lost, once. Quiet before the first
                 // success would scold somebody whose machine has been offline all morning.
                 _pollFails++;
                 // Before any success, one failure stays quiet and the second speaks; after a
@@ -494,7 +493,7 @@ namespace DordaRia.Desktop
             // start says nothing.
             if (_lostSaid) { _lostSaid = false; Say(Strings.T("err.back"), null); }
 
-            // PIP-DESK-1 D17: the pet is too old for what the account expects - file is only in the channel
+            // The pet is too old for what the account expects - file is only in the channel
             string min = (string)res["minBuild"];
             // Compares only the first 10 characters of the build stamp, ordinally, so both sides
             // must use the same fixed-width sortable prefix; a stamp shorter than 10 characters
@@ -506,7 +505,7 @@ namespace DordaRia.Desktop
             }
 
             Provider.FromServer(res["provider"]);   // the logo, and the 4-state wire for the next companion
-            // The site's language (PIP-DESK-1 D27). Only when it says one: a missing one keeps the current.
+            // The site's language. Only when it says one: a missing one keeps the current.
             if (res["locale"]?.Type == JTokenType.String) Strings.SetServerLocale((string)res["locale"]);
 
             ModelOffered?.Invoke(res["model"]);
@@ -514,7 +513,7 @@ namespace DordaRia.Desktop
             // A missing unread block counts as zero, so a reply without it resets the badge.
             int unread = res["unread"]?["count"] != null ? (int)res["unread"]["count"] : 0;
 
-            // M6: growth while connected is reported. The first poll only sets the count without a
+            // Growth while connected is reported. The first poll only sets the count without a
             // message, so opening the pet when something is already ripe is not two alerts at once.
             if (!_firstPoll && unread > Unread) UnreadGrew?.Invoke(unread - Unread);
             // The count is always replaced by the server's value, which also drops any local
@@ -530,7 +529,7 @@ namespace DordaRia.Desktop
             bool hatched = pip["hatched"]?.Type == JTokenType.Boolean && (bool)pip["hatched"];
             if (!hatched) { Set(Phase.Unhatched); yield break; }
 
-            // A site page or a send pins Pip's look until the looked page clears (PIP-DESK-1 D23).
+            // A site page or a send pins Pip's look until the looked page clears.
             JObject look = pip["look"] as JObject;
             if (look != null) LookArrived?.Invoke(look);
 
@@ -538,7 +537,7 @@ namespace DordaRia.Desktop
         }
 
 
-        // The user's choice (PIP-DESK-1 D25): whether to show at all while a friend flies. The remote window
+        // The user's choice: whether to show at all while a friend flies. The remote window
         // owns this (the single window of the product), the tray could write the same decision. Applied on
         // the desktop at once, remembered there, and said to the account.
         public void SetStay(bool on)
@@ -553,12 +552,12 @@ namespace DordaRia.Desktop
             if (_token == null) return;
             StartCoroutine(SellalorApi.Post("/api/pet/me/stay", new JObject { ["stay"] = on }, _token, (status, _) =>
             {
-                // The socket asks the account where it sends you; an old account did not, so say it again (PIP-DESK-1 D25).
+                // The socket asks the account where it sends you; an old account did not, so say it again.
                 if (status != 200 && status != 201) _socket.Connect(_token);
             }));
         }
 
-        // User-visible unlink (PIP-DESK-1 D10): clearing the local token with no account call would leave
+        // User-visible unlink: clearing the local token with no account call would leave
         // a "Linked" site line. Revoke on the account first (idempotent), then forget here.
         public void Unlink()
         {

@@ -8,7 +8,7 @@ using UnityEngine.Networking;
 namespace DordaRia.Net
 {
   /// <summary>
-  /// The hubs web API, from the embedded browser's session (design/pip-life.md 5.2).
+  /// The hubs web API, from the embedded browser's session.
   /// One base URL; the path says which hub the action targets.
   /// </summary>
   public static class HubApi

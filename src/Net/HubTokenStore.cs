@@ -4,7 +4,7 @@ using UnityEngine;
 namespace DordaRia.Net
 {
   /// <summary>
-  /// The hub session token, kept with the same store the auth token uses (ADR 0024).
+  /// The hub session token, kept with the same store the auth token uses.
   /// </summary>
   public static class HubTokenStore
   {

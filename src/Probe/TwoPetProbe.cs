@@ -10,7 +10,7 @@ using UnityEngine;
 namespace DordaRia.Probe
 {
   /// <summary>
-  /// Two-models rule (design/pip.md 0.2). Two pets walk the screen
+  /// Two-models rule. Two pets walk the screen
   /// independently, each with its own random pauses. Both sleep together when
   /// nobody has moved the mouse for a while, both wake together when it moves
   /// again, fps drops on sleep.
@@ -114,7 +114,7 @@ namespace DordaRia.Probe
       }
       Debug.Log($"[Probe2] window {_uwc.windowPosition} size {_size}, pets: {pip.Name} + {ditto.Name}, triangles on screen {tris}");
 
-      // Same click-through model as the one-pet probe (ADR 0006): pets catch
+      // Same click-through model as the one-pet probe: pets catch
       // the mouse, the rest of the screen passes through.
       _uwc.isHitTestEnabled = false;
       _uwc.isClickThrough = true;
