@@ -69,8 +69,7 @@ namespace DordaRia.Desktop
 
         public void SignOut()
         {
-            var t = _token;
-            if (t != null) StartCoroutine(HubApi.Delete("/api/computers/me", t,
+            if (_token != null) StartCoroutine(HubApi.Delete("/api/computers/me", _token,
                 (s, _) => Debug.Log($"[Hub] signed out ({s})")));
             Forget();
         }

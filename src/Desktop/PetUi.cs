@@ -449,7 +449,7 @@ namespace DordaRia.Desktop
             float cx = head.x + (_session.Watching ? -40f : 0f);
             float cy = Mathf.Max(20f, head.y - 15f - 8f);
             const float radius = 15f, size = 5f;
-            int span = Mathf.RoundToInt(30f);
+            const int span = 30;
             // With span 30 and a countdown of 0.5, 15 dots are lit. The tiny epsilon keeps an
             // exact fraction such as 0.1 × 30 from flooring to 2 through float error. A countdown
             // of 1 or more lights every dot.

@@ -102,7 +102,7 @@ namespace DordaRia.Desktop
             // the earlier results are left as they were.
             LastFailed = status != 200 || res == null;
             if (LastFailed) return;
-            var v = res["version"]; var version = v != null && v.Type == JTokenType.String ? (string)res["version"] : null;
+            var version = res["version"]?.Type == JTokenType.String ? (string)res["version"] : null;
             // A missing or non-string version counts as success but changes nothing.
             if (string.IsNullOrEmpty(version)) return;
             Newest = version;
@@ -125,12 +125,12 @@ namespace DordaRia.Desktop
         static Download ReadAsset(JObject o)
         {
             if (o == null) return null;
-            var t1 = o["file"]; var url = t1 != null && t1.Type == JTokenType.String ? (string)o["file"] : null;
+            var url = o["file"]?.Type == JTokenType.String ? (string)o["file"] : null;
             // A bare file name resolves against the download host.
             var u = url != null && url.IndexOf('/') < 0 ? Downloads + "/" + Uri.EscapeDataString(url) : null;
-            var t2 = o["sha256"]; var sha = t2 != null && t2.Type == JTokenType.String ? (string)o["sha256"] : null;
+            var sha = o["sha256"]?.Type == JTokenType.String ? (string)o["sha256"] : null;
             // A missing or non-integer size becomes 0.
-            var t3 = o["bytes"]; var size = t3 != null && t3.Type == JTokenType.Integer ? (long)o["bytes"] : 0L;
+            var size = o["bytes"]?.Type == JTokenType.Integer ? (long)o["bytes"] : 0L;
             if (u == null || sha == null || sha.Length != 64) return null;
             Uri p;
             // The host check compares against the parsed download host. The leading dot keeps a

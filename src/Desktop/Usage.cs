@@ -91,9 +91,7 @@ namespace DordaRia.Desktop
         void Flush()
         {
             var period = Time.realtimeSinceStartup - _periodStart;
-            int t; float a;
-            var taken = _taps; var awake = _awakeSec;
-            t = taken; a = awake;
+            int t = _taps; float a = _awakeSec;
             _taps = 0; _awakeSec = 0f;
             _periodStart = Time.realtimeSinceStartup;
             Send(t, a, period);
@@ -111,7 +109,7 @@ namespace DordaRia.Desktop
                 ["build"] = BuildVersion.Value,
                 ["os"] = Application.platform == RuntimePlatform.OSXPlayer
                     ? "mac" : Application.platform == RuntimePlatform.WindowsPlayer ? "win" : "other",
-                ["mode"] = ((PetMode)(_modes != null ? (int)_modes.Current : 0)).ToString().ToLowerInvariant(),
+                ["mode"] = (_modes != null ? _modes.Current : PetMode.Active).ToString().ToLowerInvariant(),
                 ["taps"] = taps,
                 ["awakeMin"] = Mathf.Min(60, Mathf.RoundToInt(awakeSec / 60f)),
                 ["periodMin"] = Mathf.Clamp(Mathf.RoundToInt(periodSec / 60f), 1, 60),
