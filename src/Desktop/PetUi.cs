@@ -103,7 +103,7 @@ namespace DordaRia.Desktop
 
         /// <summary>Whether the pet model is shown in this phase.</summary>
         static bool ShowsPip(PetSession.Phase p) => p != PetSession.Phase.Linking && p != PetSession.Phase.Outdated
-            && p != default(PetSession.Phase);
+            && p != PetSession.Phase.Starting;
 
         void OnPhase(PetSession.Phase p)
         {
@@ -228,8 +228,8 @@ namespace DordaRia.Desktop
             // nudge is retried every frame until a quiet moment arrives.
             if (now < _nextNudgeAt || _session == null) return;
             if (_pet.IsSleeping || _pet.IsAway || now < _bubbleUntil) return;
-            // Any mode other than the default blocks nudges.
-            if (_modes != null && _modes.Current != default(PetMode)) return;
+            // Any mode other than Active blocks nudges.
+            if (_modes != null && _modes.Current != PetMode.Active) return;
             switch (_session.State)
             {
                 case PetSession.Phase.Unlinked: case PetSession.Phase.LinkExpired:
@@ -590,7 +590,7 @@ namespace DordaRia.Desktop
             int height = Moved ? 264 : 204; // the move note wants room of its own
             GUILayout.BeginArea(new Rect(8, h - height - 8, w - 16, height), _card);
             GUILayout.Label(Strings.T("menu.about").Replace("{name}", Application.productName), _title);
-            GUILayout.Label(Strings.T("about.version").Replace("{v}", "1.0.0").Replace("{b}", "2026-11-11-xenpips-m2-2"), _text);
+            GUILayout.Label(Strings.T("about.version").Replace("{v}", "1.0.0").Replace("{b}", BuildVersion.Value), _text);
             GUILayout.Space(4);
             bool busy = Updater.State == Updater.Phase.Downloading || Updater.State == Updater.Phase.Checking || Updater.State == Updater.Phase.Installing;
             // Status precedence runs in this order: installing, download progress, checking,
