@@ -528,7 +528,7 @@ namespace DordaRia
 
         /// <summary>Where the pet's head is on screen, with a bottom-left
         /// origin.</summary>
-        public Vector2 HeadOffset
+        public Vector2 HeadScreenPoint
         {
             get
             {
@@ -1699,7 +1699,7 @@ namespace DordaRia
             }
             // This eases out: at u = 0.5 it gives 0.75, so a spin or flip covers three quarters of
             // its turn in the first half of the move.
-            var out1 = 1f - (1f - u) * (1f - u);       // ease-out over the whole move
+            var easeOut = 1f - (1f - u) * (1f - u);       // ease-out over the whole move
 
             var rot = Quaternion.identity;
             var up = 0f;
@@ -1711,11 +1711,11 @@ namespace DordaRia
                     up = Mathf.Sin(Mathf.PI * u) * _moveAmp;
                     break;
                 case Move.Spin:                         // turns about itself
-                    rot = Quaternion.AngleAxis(360f * out1, Vector3.up);
+                    rot = Quaternion.AngleAxis(360f * easeOut, Vector3.up);
                     up = Mathf.Sin(Mathf.PI * u) * _moveAmp;
                     break;
                 case Move.Flip:                         // one somersault
-                    rot = Quaternion.AngleAxis(-360f * out1, Vector3.right);
+                    rot = Quaternion.AngleAxis(-360f * easeOut, Vector3.right);
                     up = Mathf.Sin(Mathf.PI * u) * _moveAmp;
                     break;
                 case Move.Wiggle:                       // rock side to side
@@ -1723,7 +1723,7 @@ namespace DordaRia
                         Mathf.Sin(u * Mathf.PI * 4f) * 18f * (1f - u), Vector3.forward);
                     break;
                 case Move.Barrel:                       // a roll
-                    rot = Quaternion.AngleAxis(360f * out1, Vector3.forward);
+                    rot = Quaternion.AngleAxis(360f * easeOut, Vector3.forward);
                     up = Mathf.Sin(Mathf.PI * u) * _moveAmp;
                     break;
             }
@@ -1745,21 +1745,20 @@ namespace DordaRia
             // Project the eight corners of the combined bounds onto the screen;
             // the top band of that range is the head.
             var bounds = WorldBounds();
-            var top = float.MaxValue;
-            var bottom = float.MinValue;
+            var low = float.MaxValue;
+            var high = float.MinValue;
             for (var i = 0; i < 8; i++)
             {
                 var corner = bounds.center + Vector3.Scale(bounds.extents,
                     new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                 var s = _cam.WorldToScreenPoint(corner).y;
-                if (s < top) top = s;
-                if (s > bottom) bottom = s;
+                if (s < low) low = s;
+                if (s > high) high = s;
             }
-            // Screen y grows upwards, so the smallest projected y is the model's lowest point,
-            // even though the variable is named top. With the corners projecting from y 100 to 300
-            // and HeadShare 0.42, the boundary is 300 - 200 * 0.42 = 216, and a pointer above 216
-            // counts as the head.
-            var boundary = bottom - (bottom - top) * HeadShare;
+            // Screen y grows upwards, so the smallest projected y is the model's lowest point.
+            // With the corners projecting from y 100 to 300 and HeadShare 0.42, the boundary is
+            // 300 - 200 * 0.42 = 216, and a pointer above 216 counts as the head.
+            var boundary = high - (high - low) * HeadShare;
             return px.y > boundary;
         }
 

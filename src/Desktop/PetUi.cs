@@ -586,8 +586,8 @@ namespace DordaRia.Desktop
 
         void About(int w, int h)
         {
-            bool Moved = Updater.NeedsMove;
-            int height = Moved ? 264 : 204; // the move note wants room of its own
+            bool needsMove = Updater.NeedsMove;
+            int height = needsMove ? 264 : 204; // the move note wants room of its own
             GUILayout.BeginArea(new Rect(8, h - height - 8, w - 16, height), _card);
             GUILayout.Label(Strings.T("menu.about").Replace("{name}", Application.productName), _title);
             GUILayout.Label(Strings.T("about.version").Replace("{v}", "1.0.0").Replace("{b}", BuildVersion.Value), _text);
@@ -604,7 +604,7 @@ namespace DordaRia.Desktop
                 : UpdateCheck.LastFailed ? Strings.T("about.offline")
                 : Strings.T("about.checking");
             GUILayout.Label(status, _text);
-            if (Moved) GUILayout.Label(Strings.T("about.moveNote"), _text);
+            if (needsMove) GUILayout.Label(Strings.T("about.moveNote"), _text);
             else if (!UpdateCheck.StoreInstall)
             {
                 bool auto = GUILayout.Toggle(Updater.Auto, " " + Strings.T("menu.autoUpdate"), _text);

@@ -90,20 +90,20 @@ namespace DordaRia.Probe
       var pip = Spawn("pip-1", InstantiateBundled());
       Place(pip, _size.x * .25f);
 
-      Pet ditto;
+      Pet second;
       if (!string.IsNullOrEmpty(_args.Probe2Model) && System.IO.File.Exists(_args.Probe2Model))
       {
         var t = LoadGlb(_args.Probe2Model);
         while (!t.IsCompleted) yield return null;
-        var doll = t.IsFaulted ? null : t.Result;
-        if (doll == null)
+        var loaded = t.IsFaulted ? null : t.Result;
+        if (loaded == null)
           Debug.LogWarning("[Probe2] " + _args.Probe2Model + " did not load: a second PIP instead");
         // A model that fails to load is replaced by a second bundled PIP, so two pets always
         // spawn.
-        ditto = Spawn(doll != null ? System.IO.Path.GetFileNameWithoutExtension(_args.Probe2Model) : "pip-2", doll ?? InstantiateBundled());
+        second = Spawn(loaded != null ? System.IO.Path.GetFileNameWithoutExtension(_args.Probe2Model) : "pip-2", loaded ?? InstantiateBundled());
       }
-      else ditto = Spawn("pip-2", InstantiateBundled());
-      Place(ditto, -_size.x * .15f);
+      else second = Spawn("pip-2", InstantiateBundled());
+      Place(second, -_size.x * .15f);
 
       long tris = 0;
       foreach (var mf in FindObjectsByType<MeshFilter>(FindObjectsSortMode.None))
@@ -112,7 +112,7 @@ namespace DordaRia.Probe
         for (var m = 0; m < mf.sharedMesh.subMeshCount; m++)
           tris += mf.sharedMesh.GetIndexCount(m) / 3;
       }
-      Debug.Log($"[Probe2] window {_uwc.windowPosition} size {_size}, pets: {pip.Name} + {ditto.Name}, triangles on screen {tris}");
+      Debug.Log($"[Probe2] window {_uwc.windowPosition} size {_size}, pets: {pip.Name} + {second.Name}, triangles on screen {tris}");
 
       // Same click-through model as the one-pet probe: pets catch
       // the mouse, the rest of the screen passes through.
@@ -167,10 +167,10 @@ namespace DordaRia.Probe
 
       model.transform.SetParent(root.transform, false);
       root.transform.rotation = Quaternion.Euler(0f, 180f, 0f); // face the viewer
-      var navb = Bounds(root);
+      var bounds = Bounds(root);
       // Scale k brings the model to 260 px tall: a 2-unit-tall model gets k = 130. The 0.01 floor
       // avoids dividing by zero.
-      var k = PetHeightPx / Mathf.Max(.01f, navb.size.y);
+      var k = PetHeightPx / Mathf.Max(.01f, bounds.size.y);
       root.transform.localScale = Vector3.one * k;
 
       pet.Anim = root.GetComponentInChildren<Animation>();
