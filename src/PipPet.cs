@@ -997,8 +997,8 @@ namespace DordaRia
             // While the window does not let clicks through, the cursor is over
             // the pet.
             var passthrough = !_uwc.isClickThrough;
-            var left = (buttons & Kirurobo.UniWindowController.MouseButton.Left) != 0;
-            var right = (buttons & Kirurobo.UniWindowController.MouseButton.Right) != 0;
+            var left = (buttons & UniWindowController.MouseButton.Left) != 0;
+            var right = (buttons & UniWindowController.MouseButton.Right) != 0;
             // Edges come from the previous frame's button state, so a held button counts as
             // pressed once.
             var leftDown = left && !_prevLeft;
