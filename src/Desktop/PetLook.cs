@@ -181,7 +181,7 @@ namespace DordaRia.Desktop
                 // The colour is converted to linear and scaled, so a factor above 1 gives HDR
                 // emission, e.g. #808080 at 2 is about 0.43 per channel.
                 var factor = IsNumber(m["emissiveFactor"]) ? (float)m["emissiveFactor"] : 1f;
-                var hdr = (Color)e.linear * factor;
+                var hdr = e.linear * factor;
                 mat.SetColor(EmissiveFactor, new Color(hdr.r, hdr.g, hdr.b, 1f));
                 mat.EnableKeyword(EmissiveKeyword);
             }
